@@ -31,15 +31,15 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
         {
             switch(_eType)
             {
-                case DungeonRoom.DungeonEncounterType.GENERIC_COMBAT:
+                case DungeonRoom.DungeonEncounterType.Normal:
                     return m_iGenericRoomCount;
-                case DungeonRoom.DungeonEncounterType.GOAL_COMBAT:
+                case DungeonRoom.DungeonEncounterType.DeadEnd:
                     return m_iGoalRoomCount;
-                case DungeonRoom.DungeonEncounterType.EVENT:
+                case DungeonRoom.DungeonEncounterType.Event:
                     return m_iEventRoomCount;
-                case DungeonRoom.DungeonEncounterType.CHALLENGES:
+                case DungeonRoom.DungeonEncounterType.Challenge:
                     return m_iChallengeRoomCount;
-                case DungeonRoom.DungeonEncounterType.SHOP:
+                case DungeonRoom.DungeonEncounterType.Shop:
                     return m_iShopRoomCount;
                 default:
                     break;
@@ -51,19 +51,19 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
         {
             switch (_eType)
             {
-                case DungeonRoom.DungeonEncounterType.GENERIC_COMBAT:
+                case DungeonRoom.DungeonEncounterType.Normal:
                     ++m_iGenericRoomCount;
                     break;
-                case DungeonRoom.DungeonEncounterType.GOAL_COMBAT:
+                case DungeonRoom.DungeonEncounterType.DeadEnd:
                     ++m_iGoalRoomCount;
                     break;
-                case DungeonRoom.DungeonEncounterType.EVENT:
+                case DungeonRoom.DungeonEncounterType.Event:
                     ++m_iEventRoomCount;
                     break;
-                case DungeonRoom.DungeonEncounterType.CHALLENGES:
+                case DungeonRoom.DungeonEncounterType.Challenge:
                     ++m_iChallengeRoomCount;
                     break;
-                case DungeonRoom.DungeonEncounterType.SHOP:
+                case DungeonRoom.DungeonEncounterType.Shop:
                     ++m_iShopRoomCount;
                     break;
             }

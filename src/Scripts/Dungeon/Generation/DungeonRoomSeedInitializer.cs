@@ -68,6 +68,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
         private void Awake()
         {
+            FetchObjects();
             DisableSpawnOnStart();
             DisableEncounterInitialization();
         }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using WelroRix.Extensions;
-using WelroRix.Unity;
+using LB_Utility.Extensions;
+using LB_Utility.Unity;
 using ELLEDEX.DropFramework;
 using ELLEDEX.Entities;
 using ELLEDEX.PlayerProgression;
@@ -304,7 +304,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
 			switch (_eRoomType)
 			{
-				case DungeonRoom.DungeonRoomType.A_Combat:
+				case DungeonRoom.DungeonRoomType.A:
 					GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeABaseEnemies);
 					if (_bUseVarietyPools)
 					{
@@ -316,7 +316,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 						GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeAChampionEnemies);
 					}
 					break;
-				case DungeonRoom.DungeonRoomType.B_Combat:
+				case DungeonRoom.DungeonRoomType.B:
 					GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeBBaseEnemies);
 					if (_bUseVarietyPools)
 					{
@@ -328,16 +328,16 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 						GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeBChampionEnemies);
 					}
 					break;
-				case DungeonRoom.DungeonRoomType.A_CombatToB_ChallengeRoom:
-					GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeABaseEnemies);
+				case DungeonRoom.DungeonRoomType.C:
+					GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeCBaseEnemies);
 					if (_bUseVarietyPools)
 					{
-						GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeBVarietyEnemies);
+						GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeCVarietyEnemies);
 					}
 
 					if (_bUseChampionPools)
 					{
-						GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeBChampionEnemies);
+						GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeCChampionEnemies);
 					}
 					break;
 			}
@@ -530,35 +530,35 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 			{
 				switch (_eEncounterType)
 				{
-					case DungeonRoom.DungeonEncounterType.GenericEncounter:
+					case DungeonRoom.DungeonEncounterType.Normal:
 						if (dungeonRoomData.bHasGenericEncounter)
 						{
 							liDungeonRoomData.Add(dungeonRoomData);
 						}
 
 						break;
-					case DungeonRoom.DungeonEncounterType.GoalEncounter:
+					case DungeonRoom.DungeonEncounterType.DeadEnd:
 						if (dungeonRoomData.bHasGoalEncounter)
 						{
 							liDungeonRoomData.Add(dungeonRoomData);
 						}
 
 						break;
-					case DungeonRoom.DungeonEncounterType.EventEncounter:
+					case DungeonRoom.DungeonEncounterType.Event:
 						if (dungeonRoomData.bHasEventEncounter)
 						{
 							liDungeonRoomData.Add(dungeonRoomData);
 						}
 
 						break;
-					case DungeonRoom.DungeonEncounterType.ChallengeEncounter:
+					case DungeonRoom.DungeonEncounterType.Challenge:
 						if (dungeonRoomData.bHasChallengeEncounter)
 						{
 							liDungeonRoomData.Add(dungeonRoomData);
 						}
 
 						break;
-					case DungeonRoom.DungeonEncounterType.ShopEncounter:
+					case DungeonRoom.DungeonEncounterType.Shop:
 						if (dungeonRoomData.bHasShopEncounter)
 						{
 							liDungeonRoomData.Add(dungeonRoomData);

@@ -41,7 +41,7 @@ namespace ELLEDEX.DungeonSystem
 
         private static string strGetUnlockedAbilities()
         {
-            return string.Join(", ", PossessionSystem.PlayerEntityController.GetUnlockedAbilities().Select(x => (x as ScriptableObject)?.name));
+            return string.Join(", ", Entities.PossessionSystem.PlayerEntityController.GetUnlockedAbilities().Select(x => (x as ScriptableObject)?.name));
         }
         
         private static string strGetBlockedArtifacts()
@@ -89,6 +89,7 @@ namespace ELLEDEX.DungeonSystem
             var liRuntimeData = _runtimeCollection.m_liRuntimeData;
             for (var i = 0; i < liRuntimeData.Count; i++)
             {
+                generationText.Clear();
                 AppendLineBreak(generationText);
                 generationText.Append("SLOT: ");
                 generationText.Append(liRuntimeData[i].m_slot.name);

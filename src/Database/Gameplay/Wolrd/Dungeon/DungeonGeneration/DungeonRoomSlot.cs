@@ -21,7 +21,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
         public DungeonRoom.SlotOrientation eSpawnPoint { get { return m_eSpawnPoint; } }
 
-        bool bShowSpawnPoint => m_eRoomType == DungeonRoom.DungeonRoomType.eEntrance && m_forceRoomData == null;
+        bool bShowSpawnPoint => m_eRoomType == DungeonRoom.DungeonRoomType.Entry && m_forceRoomData == null;
 
         public WorldRoom Room => DungeonRoom;
         public DungeonRoom DungeonRoom { get; private set; }
@@ -75,7 +75,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
         {
             WorldRoomSlot.s_OnFloorMapToggledEvent += OnMapStateChangedEvent;
 
-            if (m_eRoomType == DungeonRoom.DungeonRoomType.eEntrance)
+            if (m_eRoomType == DungeonRoom.DungeonRoomType.Entry)
                 SetVisited(true);
 
             GetSpriteRenderer();
@@ -189,7 +189,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
             }
             else
             {
-                ConnectionData.SetAllLineRendererOpacities(1f);
+                ConnectionData.SetAllLineRendererOpacities(1f, 1f);
             }
         }
 
@@ -326,19 +326,19 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
             }
             
             if(m_forceRoomData.bHasGenericEncounter)
-                encounterTypes.Add(DungeonRoom.DungeonEncounterType.eCombat);
+                encounterTypes.Add(DungeonRoom.DungeonEncounterType.Normal);
 
             if(m_forceRoomData.bHasEventEncounter)
-                encounterTypes.Add(DungeonRoom.DungeonEncounterType.eEvent);
+                encounterTypes.Add(DungeonRoom.DungeonEncounterType.Event);
 
             if(m_forceRoomData.bHasGoalEncounter) 
-                encounterTypes.Add(DungeonRoom.DungeonEncounterType.eBoss);
+                encounterTypes.Add(DungeonRoom.DungeonEncounterType.DeadEnd);
             
             if(m_forceRoomData.bHasChallengeEncounter)
-                encounterTypes.Add(DungeonRoom.DungeonEncounterType.eChallenge);
+                encounterTypes.Add(DungeonRoom.DungeonEncounterType.Challenge);
 
             if (m_forceRoomData.bHasShopEncounter)
-                encounterTypes.Add(DungeonRoom.DungeonEncounterType.eShop);
+                encounterTypes.Add(DungeonRoom.DungeonEncounterType.Shop);
 
             return encounterTypes;
         }

@@ -2,22 +2,22 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MM.Entities;
-using MM.GameConstants;
+using ELLEDEX.Entities;
+using ELLEDEX.GameConstants;
 using LB_Utility.Unity.OdinInspector;
-using MM.SceneManagement;
+using ELLEDEX.SceneManagement;
 using Sirenix.OdinInspector;
-using MM.GameState;
-using MM.DropFramework;
+using ELLEDEX.GameState;
+using ELLEDEX.DropFramework;
 using LB_Utility.Unity.ScriptableObjectVariables;
 using LB_Utility.Singletons;
 using LB_Utility.Extensions;
-using MM.Encounter;
-using MM.Keywords;
+using ELLEDEX.Encounter;
+using ELLEDEX.Keywords;
 using LB_Utility.Unity;
 using LB_Utility.Unity.EventManager;
-using MM.AbilityArea;
-using MM.Entities.Effects.EffectGroup;
+using ELLEDEX.AbilityArea;
+using ELLEDEX.Entities.Effects.EffectGroup;
 
 namespace ELLEDEX.DungeonSystem.DungeonGeneration
 {
@@ -135,7 +135,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
             }
         }
 
-        public List<MM.Entities.EntityDataSheet> liSelectedEntities
+        public List<ELLEDEX.Entities.EntityDataSheet> liSelectedEntities
         {
             get
             {
@@ -714,15 +714,15 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
         {
             switch (m_dungeonRoom.eDungeonRoomType)
             {
-                case DungeonRoom.DungeonRoomType.RoomA:
+                case DungeonRoom.DungeonRoomType.A:
 
                     return DungeonGenerationManager.s_liRoomTypeAEnemiesPool;
 
-                case DungeonRoom.DungeonRoomType.RoomB:
+                case DungeonRoom.DungeonRoomType.B:
 
                     return DungeonGenerationManager.s_liRoomTypeBEnemiesPool;
 
-                case DungeonRoom.DungeonRoomType.RoomC:
+                case DungeonRoom.DungeonRoomType.C:
 
                     return DungeonGenerationManager.s_liRoomTypeCEnemiesPool;
 
@@ -885,6 +885,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
             DebugWriter.AddDebugLine($"SEED-SPAWN-SECTION: Spawn Sections in scene {gameObject.scene.name} is setting the seed of entity {spawnedEntity.name} from scene {spawnedEntity.gameObject.scene.name} to {m_liSpawnDatas[_iIndex].m_seedData.iSeed}/{m_liSpawnDatas[_iIndex].m_seedData.strSeedVisual}");
 
             spawnedEntity.SetSeedData(m_liSpawnDatas[_iIndex].m_seedData);
+            spawnedEntity.OnEntityDefeated += InvokeEntityDefeatEvent;
             m_liSpawnedEntities.Add(spawnedEntity);
 
             if(bIsBossEntitySpawnType)
@@ -920,6 +921,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
         private void InvokeEntityDefeatEvent(Entity _entity)
         {
+            OnSpawnedEntityDefeated?.Invoke(_entity);
         }
 
         #endregion

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace ELLEDEX.Artifacts
+{
+    [CreateAssetMenu(fileName = "ArtifactContainer_", menuName = "Artifacts/Artifact Container")]
+    public class ArtifactContainer : ScriptableObject
+    {
+    }
+}

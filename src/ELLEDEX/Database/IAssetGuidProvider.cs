@@ -1,0 +1,7 @@
+namespace ELLEDEX.Database
+{
+    public interface IAssetGuidProvider
+    {
+        string strGuid { get; set; }
+    }
+}

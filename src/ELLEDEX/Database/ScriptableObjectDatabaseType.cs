@@ -1,0 +1,8 @@
+namespace ELLEDEX.Database
+{
+    public enum ScriptableObjectDatabaseType
+    {
+        LostSchoolmates,
+        ProgressionMilestones
+    }
+}

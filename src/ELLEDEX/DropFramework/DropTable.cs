@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace ELLEDEX.DropFramework
+{
+    [Serializable]
+    public class DropTable
+    {
+        [SerializeField] private int m_iRolls = 1;
+        [SerializeField] private List<DropTableEntry> m_liEntries = new List<DropTableEntry>();
+
+        public int iRolls => m_iRolls;
+        public List<DropTableEntry> liEntries => m_liEntries;
+
+        public DropTable()
+        {
+        }
+
+        public DropTable(int _iRolls, params DropTableEntry[] _arEntries)
+        {
+            m_iRolls = _iRolls;
+            m_liEntries.AddRange(_arEntries);
+        }
+
+        public List<string> RollDrops(System.Random _random)
+        {
+            List<string> liDrops = new List<string>();
+            List<DropTableEntry> liCandidates = m_liEntries.Where(x => x != null && x.iWeight > 0).ToList();
+            int iWeightSum = liCandidates.Sum(x => x.iWeight);
+
+            for (int iRoll = 0; iRoll < m_iRolls && iWeightSum > 0; iRoll++)
+            {
+                int iValue = _random.Next(iWeightSum);
+
+                foreach (DropTableEntry entry in liCandidates)
+                {
+                    if (iValue < entry.iWeight)
+                    {
+                        liDrops.Add(entry.strItemName);
+                        break;
+                    }
+
+                    iValue -= entry.iWeight;
+                }
+            }
+
+            return liDrops;
+        }
+    }
+
+    [Serializable]
+    public class DropTableEntry
+    {
+        [SerializeField] private string m_strItemName;
+        [SerializeField] private int m_iWeight = 1;
+
+        public string strItemName => m_strItemName;
+        public int iWeight => m_iWeight;
+
+        public DropTableEntry()
+        {
+        }
+
+        public DropTableEntry(string _strItemName, int _iWeight)
+        {
+            m_strItemName = _strItemName;
+            m_iWeight = _iWeight;
+        }
+    }
+}

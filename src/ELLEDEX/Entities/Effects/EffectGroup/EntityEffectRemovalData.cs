@@ -1,0 +1,20 @@
+namespace ELLEDEX.Entities.Effects.EffectGroup
+{
+    public class EntityEffectRemovalData
+    {
+        public enum RemovalReason
+        {
+            Dispose,
+            Expired
+        }
+
+        private RemovalReason m_eRemovalReason;
+
+        public RemovalReason eRemovalReason => m_eRemovalReason;
+
+        public EntityEffectRemovalData(RemovalReason _eRemovalReason)
+        {
+            m_eRemovalReason = _eRemovalReason;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace ELLEDEX.Entities.SubComponents
+{
+    public class EntityAIAgent : MonoBehaviour
+    {
+        public bool m_bLocalAIEnabled = true;
+
+        public bool bIsAIActive => isActiveAndEnabled && m_bLocalAIEnabled;
+    }
+}

@@ -1,0 +1,8 @@
+namespace ELLEDEX.Entities.SubComponents.EntityHealth
+{
+    public enum HealthType
+    {
+        Default,
+        Companion
+    }
+}

@@ -1,0 +1,10 @@
+namespace ELLEDEX.Environment
+{
+    public enum Daytime
+    {
+        Morning,
+        Noon,
+        Evening,
+        Night
+    }
+}

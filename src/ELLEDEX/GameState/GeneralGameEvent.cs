@@ -1,0 +1,6 @@
+namespace ELLEDEX.GameState
+{
+    public abstract class GeneralGameEvent
+    {
+    }
+}

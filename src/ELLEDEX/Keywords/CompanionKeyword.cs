@@ -1,0 +1,10 @@
+namespace ELLEDEX.Keywords
+{
+    public abstract class EntityKeyword
+    {
+    }
+
+    public class CompanionKeyword : EntityKeyword
+    {
+    }
+}

@@ -1,0 +1,24 @@
+using System;
+using UnityEngine;
+
+namespace ELLEDEX.LineOfSight
+{
+    public interface ILineOfSightObject
+    {
+        public enum LineOfSightObjectType
+        {
+            Enemy,
+            Companion,
+            Interactable
+        }
+
+        LineOfSightObjectType ILineOfSightObjectType { get; }
+        Action<ILineOfSightObject, bool> OnLineOfSightVisibilityChanged { get; set; }
+
+        GameObject IGetParentGameObject();
+        GameObject IGetColliderGameObject();
+        Transform IGetLineOfSightReferencePoint();
+        void IRegisterLineOfSightObject();
+        void IUnregisterLineOfSightObject();
+    }
+}

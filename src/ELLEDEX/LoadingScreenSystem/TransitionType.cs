@@ -1,0 +1,9 @@
+namespace ELLEDEX.LoadingScreenSystem
+{
+    public enum TransitionType
+    {
+        BLACK,
+        FIFTY,
+        OLD_TV
+    }
+}

@@ -1,0 +1,7 @@
+namespace ELLEDEX.World
+{
+    public interface IWorldRoomProvider
+    {
+        WorldRoom Room { get; }
+    }
+}
