@@ -31,6 +31,7 @@ using ELLEDEX.SaveLoad;
 using ELLEDEX.SceneManagement;
 using ELLEDEX.Shop;
 using ELLEDEX.StatTrackingSystem;
+using ELLEDEX.TaskSystem;
 using ELLEDEX.World;
 using LB_Utility.Unity.EventManager;
 using LB_Utility.Unity.ScriptableObjectVariables;
@@ -311,12 +312,13 @@ namespace ELLEDEX.DungeonHost
             Set(FloorData, "m_gameplayProps", Pool("Barrel"));
             Set(FloorData, "m_secretRewards", Pool("SecretChest"));
 
-            var dropTable = new DropTable();
-            Set(FloorData, "m_lostSchoolmatesDropTable", dropTable);
+            Set(FloorData, "m_combatChallenges", ChallengeEntry("Combat", "SlayTheElites", "Untouchable"));
+            Set(FloorData, "m_explorationChallenges", ChallengeEntry("Exploration", "OpenAllChests", "FindTheSecret"));
+            Set(FloorData, "m_lostSchoolmatesDropTable", new DropTable());
             Set(FloorData, "m_finalSchoolmateDropTable", new DropTable());
             Set(FloorData, "m_bonusChallengeReward", new DropTable());
 
-            FloorCoreScene = SceneAsset("FloorCore", BuildFloorCoreScene);
+            FloorCoreScene = SceneAsset("FloorCore", () => BuildFloorCoreScene(NextFloorScene));
             Set(FloorData, "m_floorCoreScene", FloorCoreScene);
 
             strLayoutGuid = "Layout_Crypt";
@@ -406,7 +408,7 @@ namespace ELLEDEX.DungeonHost
             AddressablesCatalog.RegisterAsset("Database_" + ScriptableObjectDatabaseType.LostSchoolmates, database);
         }
 
-        private void BuildFloorCoreScene()
+        private void BuildFloorCoreScene(AssetReferenceSceneAsset _nextFloorScene)
         {
             var goManager = new GameObject("DungeonGenerationManager");
             DungeonGenerationManager manager = goManager.AddComponent<DungeonGenerationManager>();
@@ -417,11 +419,33 @@ namespace ELLEDEX.DungeonHost
             Set(manager, "m_unlockedFactionTwo", new ScriptableObjectDatabaseEntryReference<ProgressionMilestoneBase_SO>(s_arFactionMilestoneGuids[1]));
             Set(manager, "m_unlockedFactionThree", new ScriptableObjectDatabaseEntryReference<ProgressionMilestoneBase_SO>(s_arFactionMilestoneGuids[2]));
             Set(manager, "m_unlockedFactionFour", new ScriptableObjectDatabaseEntryReference<ProgressionMilestoneBase_SO>(s_arFactionMilestoneGuids[3]));
-            Set(manager, "m_nextDungeonFloorScene", NextFloorScene);
+            Set(manager, "m_nextDungeonFloorScene", _nextFloorScene);
         }
 
-        // Where a job needs a next floor, the tests give the core scene one before entering.
-        public AssetReferenceSceneAsset NextFloorScene { get; set; }
+        // Where a job needs a next floor: the core scene of this floor leads to a second core scene of the same floor.
+        public AssetReferenceSceneAsset NextFloorScene { get; private set; }
+
+        public void AddNextFloor()
+        {
+            NextFloorScene = SceneAsset("FloorCore_Next", () => BuildFloorCoreScene(null));
+        }
+
+        private DungeonFloorChallengeEntry ChallengeEntry(string _strKind, params string[] _arTasks)
+        {
+            DungeonFloorChallengePool pool = Named(ScriptableObject.CreateInstance<DungeonFloorChallengePool>(), _strKind + "ChallengePool");
+
+            foreach (string strTask in _arTasks)
+            {
+                var entry = new ChallengePoolEntryBase();
+                Set(entry, "m_task", Named(ScriptableObject.CreateInstance<TaskBase_SO>(), "Task_" + strTask));
+                pool.liFloorChallenges.Add(entry);
+            }
+
+            var challengeEntry = new DungeonFloorChallengeEntry();
+            Set(challengeEntry, "m_ChallengePool", pool);
+            Set(challengeEntry, "m_dropTable", new DropTable());
+            return challengeEntry;
+        }
 
         #endregion
 

@@ -398,7 +398,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
                 return;
             }
 
-            if (m_encounter.eEncounterState != Encounter.Encounter.EncounterState.Active)
+            if (m_encounter == null || m_encounter.eEncounterState != Encounter.Encounter.EncounterState.Active)
             {
                 return;
             }
