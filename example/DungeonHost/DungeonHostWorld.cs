@@ -21,6 +21,7 @@ using ELLEDEX.Encounter;
 using ELLEDEX.Encounter.DataConditions;
 using ELLEDEX.Entities;
 using ELLEDEX.Entities.PossessionSystem;
+using ELLEDEX.Environment;
 using ELLEDEX.GameConstants;
 using ELLEDEX.GameState;
 using ELLEDEX.LineOfSight;
@@ -124,6 +125,10 @@ namespace ELLEDEX.DungeonHost
 
         private void BuildPersistentScene()
         {
+            Scene lightingScene = SceneManager.CreateScene("Lighting_Day");
+            DaytimeManager.RegisterLightingScene(lightingScene);
+            UnitySceneManager.AddPersistentScene(lightingScene);
+
             PersistentScene = SceneManager.CreateScene("Persistent");
             SceneManager.SetActiveScene(PersistentScene);
 
@@ -451,18 +456,22 @@ namespace ELLEDEX.DungeonHost
 
         #region Layouts
 
+        // The forced-rooms layout holds only the slots it forces, each with its room and encounter scene.
+        private static readonly string[] s_arForcedSlots = { "Slot_Entry", "Slot_A1", "Slot_A2", "Slot_A3", "Slot_B1", "Slot_Exit" };
+
         private void BuildLayoutScene(bool _bForcedRooms)
         {
             var dictSlotObjects = new Dictionary<string, DungeonRoomSlot>();
+            var liSlotInfos = s_arSlots.Where(x => !_bForcedRooms || s_arForcedSlots.Contains(x.strSlot)).ToList();
 
-            foreach (var slotInfo in s_arSlots)
+            foreach (var slotInfo in liSlotInfos)
             {
                 dictSlotObjects[slotInfo.strSlot] = Slot(slotInfo.strSlot, slotInfo.eRoomType, slotInfo.eEncounter, slotInfo.x, slotInfo.y);
             }
 
-            foreach (var a in s_arSlots)
+            foreach (var a in liSlotInfos)
             {
-                foreach (var b in s_arSlots.Where(b => (b.x == a.x + 1 && b.y == a.y) || (b.x == a.x && b.y == a.y + 1)))
+                foreach (var b in liSlotInfos.Where(b => (b.x == a.x + 1 && b.y == a.y) || (b.x == a.x && b.y == a.y + 1)))
                 {
                     bool bHorizontal = b.x == a.x + 1;
                     Connect(dictSlotObjects[a.strSlot], bHorizontal ? DungeonRoom.SlotOrientation.East : DungeonRoom.SlotOrientation.South,
@@ -474,11 +483,13 @@ namespace ELLEDEX.DungeonHost
             {
                 ForceRoom(dictSlotObjects["Slot_Entry"], "Entry", dictRooms["Entry"].liGenericEncounterDesignScenes[0]);
                 ForceRoom(dictSlotObjects["Slot_A1"], "Cave", dictRooms["Cave"].liGenericEncounterDesignScenes[0]);
+                ForceRoom(dictSlotObjects["Slot_A2"], "Grotto", dictRooms["Grotto"].liGenericEncounterDesignScenes[0]);
                 ForceRoom(dictSlotObjects["Slot_A3"], "Crypt", dictRooms["Crypt"].liGoalEncounterDesignScenes[0]);
+                ForceRoom(dictSlotObjects["Slot_B1"], "Bridge", dictRooms["Bridge"].liShopEncounterDesignScenes[0]);
                 ForceRoom(dictSlotObjects["Slot_Exit"], "Exit", dictRooms["Exit"].liGenericEncounterDesignScenes[0]);
             }
 
-            Layout(dictSlotObjects.Values.Where(x => !_bForcedRooms || x.ForceRoomData != null), _bForcedRooms);
+            Layout(dictSlotObjects.Values, _bForcedRooms);
 
             foreach (KeyValuePair<string, DungeonRoomSlot> slot in dictSlotObjects)
             {

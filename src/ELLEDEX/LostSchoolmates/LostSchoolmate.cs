@@ -17,7 +17,8 @@ namespace ELLEDEX.LostSchoolmates
         public event Action OnSchoolmateRescued;
 
         public LostSchoolmate_SO SchoolmateSO => m_schoolmateSO;
-        public bool bIsFinalSchoolmate => m_schoolmateSO != null && m_schoolmateSO.bIsFinalSchoolmate;
+        // No schoolmate loaded is the final schoolmate: generation leaves the GUID empty when none is left to rescue.
+        public bool bIsFinalSchoolmate => m_schoolmateSO == null || m_schoolmateSO.bIsFinalSchoolmate;
         public bool bRescued => m_bRescued;
         public RandomSeedData SeedData => m_seedData;
         public DropTable DropTable => m_dropTable;

@@ -400,7 +400,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
 			s_dungeonGenerationStarted?.Invoke();
 			
-			DebugHelper.Log("Player entered Dungeon Floor " + m_floorData.name + ".", LogPrefix.Dungeon);
+			DebugHelper.Log("Player entered Dungeon Floor " + m_floorData?.name + ".", LogPrefix.Dungeon);
 
 			if (s_bSuccessiveFloor)
 			{
@@ -461,7 +461,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 				return;
 			}
 			
-			DebugHelper.Log("Player entered Dungeon Floor " + m_floorData.name + ".", LogPrefix.Dungeon);
+			DebugHelper.Log("Player entered Dungeon Floor " + m_floorData?.name + ".", LogPrefix.Dungeon);
 
 			if (s_bSuccessiveFloor)
 			{
