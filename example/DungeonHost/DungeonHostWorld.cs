@@ -548,6 +548,9 @@ namespace ELLEDEX.DungeonHost
             visitedRenderer.material = new Material(Shader.Find("Map/Room"));
             MeshRenderer highlightRenderer = goHighlight.AddComponent<MeshRenderer>();
             highlightRenderer.material = new Material(Shader.Find("Map/Highlight"));
+            goMinimap.SetActive(false);
+            goVisited.SetActive(false);
+            goHighlight.SetActive(false);
 
             var liGridLayouts = new List<GameObject>();
 
