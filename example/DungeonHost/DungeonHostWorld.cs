@@ -97,7 +97,7 @@ namespace ELLEDEX.DungeonHost
                     {
                         if (!field.IsLiteral)
                         {
-                            s_dictStaticSnapshot[field] = field.GetValue(null);
+                            s_dictStaticSnapshot[field] = CopyIfPlain(field.GetValue(null), field);
                         }
                     }
                 }
@@ -118,10 +118,20 @@ namespace ELLEDEX.DungeonHost
 
                 if (!entry.Key.IsInitOnly)
                 {
-                    entry.Key.SetValue(null, value);
+                    entry.Key.SetValue(null, CopyIfPlain(value, entry.Key));
                 }
             }
         }
+
+        // A plain object held in a static (a clock, teleport data) starts fresh in each world: a member-wise copy.
+        private static object CopyIfPlain(object _value, FieldInfo _field)
+        {
+            bool bPlain = _value != null && !_field.IsInitOnly && !_value.GetType().IsValueType && !(_value is string)
+                && !(_value is Delegate) && !(_value is IEnumerable) && !(_value is UnityEngine.Object);
+            return bPlain ? s_memberwiseClone.Invoke(_value, null) : _value;
+        }
+
+        private static readonly MethodInfo s_memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
 
         private void BuildPersistentScene()
         {

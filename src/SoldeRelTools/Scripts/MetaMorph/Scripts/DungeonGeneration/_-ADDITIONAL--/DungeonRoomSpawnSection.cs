@@ -680,7 +680,9 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
                 case SpawnSectionType.BossEntitySpawn:
 
-                    bCanSpawnAnything = GetBossEntities().Any(x => x.iPowerValue <= m_iRemainingPowerValue);
+                    List<EntityDataSheet> liBosses = GetBossEntities();
+                    RemoveBlockedBosses(ref liBosses);
+                    bCanSpawnAnything = liBosses.Any(x => x.iPowerValue <= m_iRemainingPowerValue);
                     break;
             }
 
