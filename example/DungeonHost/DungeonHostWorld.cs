@@ -582,6 +582,7 @@ namespace ELLEDEX.DungeonHost
                 GameObject goConnection = Child(goSlot, "Connection" + eOrientation);
                 DungeonRoomConnectionSlot connectionSlot = goConnection.AddComponent<DungeonRoomConnectionSlot>();
                 LineRenderer lineRenderer = goConnection.AddComponent<LineRenderer>();
+                lineRenderer.enabled = false;
                 lineRenderer.sharedMaterial = MonoBehaviourSingletonMapMaterial();
                 Set(connectionSlot, "m_eSlotOrientation", eOrientation);
                 Set(connectionSlot, "m_lineRenderer", lineRenderer);
