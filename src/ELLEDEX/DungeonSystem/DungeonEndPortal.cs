@@ -1,5 +1,5 @@
 using System;
-using ELLEDEX.World;
+using ELLEDEX.Entities;
 using UnityEngine;
 
 namespace ELLEDEX.DungeonSystem
@@ -12,7 +12,7 @@ namespace ELLEDEX.DungeonSystem
 
         private void OnTriggerEnter(Collider _other)
         {
-            if (PlayerTeleportationTrigger.bIsPlayer(_other))
+            if (Entity.bIsPlayerCollider(_other))
             {
                 OnDungeonEndPortalEntered?.Invoke(m_bPlayTeleportationFx);
             }

@@ -70,14 +70,7 @@ namespace ELLEDEX.Encounter
 
         private void OnTriggerEnter(Collider _other)
         {
-            if (!m_bInitialized || m_eEncounterState != EncounterState.Inactive || EntityManager.Instance == null)
-            {
-                return;
-            }
-
-            Entity entity = _other.GetComponentInParent<Entity>();
-
-            if (entity != null && EntityManager.Instance.liActivePlayerEntities.Contains(entity))
+            if (m_bInitialized && m_eEncounterState == EncounterState.Inactive && Entity.bIsPlayerCollider(_other))
             {
                 StartEncounter();
             }

@@ -40,6 +40,13 @@ namespace ELLEDEX.Entities
         public bool bIsPlayer => EntityManager.Instance != null && EntityManager.Instance.liActivePlayerEntities.Contains(this);
         public RigidbodyConstraints eRigidbodyConstraints => TryGetComponent(out Rigidbody rigidbody) ? rigidbody.constraints : m_eRigidbodyConstraints;
 
+        // Whether a collider the engine reports in OnTriggerEnter belongs to a player entity.
+        public static bool bIsPlayerCollider(Collider _other)
+        {
+            Entity entity = _other.GetComponentInParent<Entity>();
+            return entity != null && entity.bIsPlayer;
+        }
+
         private void Awake()
         {
             if (m_dataSheet != null && m_dataSheetInstance == null)

@@ -54,9 +54,7 @@ namespace ELLEDEX.LostSchoolmates
 
         private void OnTriggerEnter(Collider _other)
         {
-            Entity entity = _other.GetComponentInParent<Entity>();
-
-            if (entity != null && EntityManager.Instance != null && EntityManager.Instance.liActivePlayerEntities.Contains(entity))
+            if (Entity.bIsPlayerCollider(_other))
             {
                 Rescue();
             }

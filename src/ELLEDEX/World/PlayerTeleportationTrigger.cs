@@ -20,7 +20,7 @@ namespace ELLEDEX.World
 
         private void OnTriggerEnter(Collider _other)
         {
-            if (m_targetSpawnData == null || !bIsPlayer(_other))
+            if (m_targetSpawnData == null || !Entity.bIsPlayerCollider(_other))
             {
                 return;
             }
@@ -28,13 +28,6 @@ namespace ELLEDEX.World
             // As the floor map's teleport: the room changes once the loading screen is black.
             EntityPossessionManager.Instance.TeleportPlayers(new WorldTeleportationData(m_targetSpawnData), TransitionType.BLACK, true,
                 () => m_dungeonRoom.OnPortalEntered(m_eOrientation), null, null, true);
-        }
-
-        public static bool bIsPlayer(Collider _other)
-        {
-            Entity entity = _other.GetComponentInParent<Entity>();
-
-            return entity != null && EntityManager.Instance != null && EntityManager.Instance.liActivePlayerEntities.Contains(entity);
         }
     }
 }
