@@ -6,17 +6,21 @@ namespace ELLEDEX.DungeonSystem
 {
     public abstract class DungeonEvent
     {
+        public GameObject m_goSender;
+
+        protected DungeonEvent(GameObject _goSender)
+        {
+            m_goSender = _goSender;
+        }
     }
 
     public class DungeonRoomChangedEvent : DungeonEvent
     {
-        public GameObject m_goSender;
         public DungeonRoom m_previousRoom;
         public DungeonRoom m_newRoom;
 
-        public DungeonRoomChangedEvent(GameObject _goSender, DungeonRoom _previousRoom, DungeonRoom _newRoom)
+        public DungeonRoomChangedEvent(GameObject _goSender, DungeonRoom _previousRoom, DungeonRoom _newRoom) : base(_goSender)
         {
-            m_goSender = _goSender;
             m_previousRoom = _previousRoom;
             m_newRoom = _newRoom;
         }
@@ -24,23 +28,18 @@ namespace ELLEDEX.DungeonSystem
 
     public class DungeonFloorBossPickedEvent : DungeonEvent
     {
-        public GameObject m_goSender;
         public EntityDataSheet m_bossDataSheet;
 
-        public DungeonFloorBossPickedEvent(GameObject _goSender, EntityDataSheet _bossDataSheet)
+        public DungeonFloorBossPickedEvent(GameObject _goSender, EntityDataSheet _bossDataSheet) : base(_goSender)
         {
-            m_goSender = _goSender;
             m_bossDataSheet = _bossDataSheet;
         }
     }
 
     public class LostSchoolmateRescuedEvent : DungeonEvent
     {
-        public GameObject m_goSender;
-
-        public LostSchoolmateRescuedEvent(GameObject _goSender)
+        public LostSchoolmateRescuedEvent(GameObject _goSender) : base(_goSender)
         {
-            m_goSender = _goSender;
         }
     }
 
@@ -49,34 +48,26 @@ namespace ELLEDEX.DungeonSystem
         public string m_strFloorName;
         public bool m_bSuccessiveFloor;
         public bool m_bShowFloorEnteredPopup;
-        public GameObject m_goSender;
 
-        public DungeonFloorEnteredEvent(string _strFloorName, bool _bSuccessiveFloor, bool _bShowFloorEnteredPopup, GameObject _goSender)
+        public DungeonFloorEnteredEvent(string _strFloorName, bool _bSuccessiveFloor, bool _bShowFloorEnteredPopup, GameObject _goSender) : base(_goSender)
         {
             m_strFloorName = _strFloorName;
             m_bSuccessiveFloor = _bSuccessiveFloor;
             m_bShowFloorEnteredPopup = _bShowFloorEnteredPopup;
-            m_goSender = _goSender;
         }
     }
 
     public class DungeonStartedEvent : DungeonEvent
     {
-        public GameObject m_goSender;
-
-        public DungeonStartedEvent(GameObject _goSender)
+        public DungeonStartedEvent(GameObject _goSender) : base(_goSender)
         {
-            m_goSender = _goSender;
         }
     }
 
     public class DungeonFinishedEvent : DungeonEvent
     {
-        public GameObject m_goSender;
-
-        public DungeonFinishedEvent(GameObject _goSender)
+        public DungeonFinishedEvent(GameObject _goSender) : base(_goSender)
         {
-            m_goSender = _goSender;
         }
     }
 }
