@@ -290,9 +290,7 @@ namespace ELLEDEX.DungeonHost
             FloorData.strGuid = c_strFloorGuid;
             AddressablesCatalog.RegisterAsset(c_strFloorGuid, FloorData);
 
-            var name = new CustomLocalizedString();
-            Set(name, "m_strUnlocalizedText", "The Crypt");
-            Set(FloorData, "m_name", name);
+            Set(FloorData, "m_name", new CustomLocalizedString("The Crypt"));
             Set(FloorData, "m_eLostSchoolmatesDatabaseType", ScriptableObjectDatabaseType.LostSchoolmates);
             Set(FloorData, "m_goldHoarderMilestone", new ScriptableObjectDatabaseEntryReference<ProgressionMilestoneBase_SO>("milestone-gold-hoarder"));
 
@@ -348,11 +346,11 @@ namespace ELLEDEX.DungeonHost
             Set(FloorData, "m_bossOnlyLayout", SceneAsset("Layout_BossOnly", BuildBossOnlyLayoutScene));
             Set(FloorData, "m_arFloorLightingScenes", new[] { new AssetReferenceSceneAsset(strLightingSceneGuid) });
 
-            RoomList("m_entryRoomsList", Room("Entry", generic: true, calm: true));
-            RoomList("m_exitRoomsList", Room("Exit", generic: true, calm: true, schoolmate: true));
-            RoomList("m_roomsListA", Room("Cave", generic: true), Room("Crypt", generic: true, goal: true), Room("Grotto", generic: true), Room("Hall", generic: true, evt: true));
-            RoomList("m_roomsListB", Room("Bridge", generic: true, shop: true), Room("Garden", generic: true, evt: true), Room("Tower", generic: true));
-            RoomList("m_roomsListC", Room("Forge", generic: true, challenge: true), Room("Library", generic: true, evt: true), Room("Vault", generic: true));
+            RoomList("m_entryRoomsList", Room("Entry", calm: true));
+            RoomList("m_exitRoomsList", Room("Exit", calm: true, schoolmate: true));
+            RoomList("m_roomsListA", Room("Cave"), Room("Crypt", goal: true), Room("Grotto"), Room("Hall", evt: true));
+            RoomList("m_roomsListB", Room("Bridge", shop: true), Room("Garden", evt: true), Room("Tower"));
+            RoomList("m_roomsListC", Room("Forge", challenge: true), Room("Library", evt: true), Room("Vault"));
 
             BuildSchoolmates();
         }
@@ -583,7 +581,7 @@ namespace ELLEDEX.DungeonHost
                 DungeonRoomConnectionSlot connectionSlot = goConnection.AddComponent<DungeonRoomConnectionSlot>();
                 LineRenderer lineRenderer = goConnection.AddComponent<LineRenderer>();
                 lineRenderer.enabled = false;
-                lineRenderer.sharedMaterial = MonoBehaviourSingletonMapMaterial();
+                lineRenderer.sharedMaterial = GameConstants.GameConstants.Instance.MapMarkerConstants.DefaultMapMaterial;
                 Set(connectionSlot, "m_eSlotOrientation", eOrientation);
                 Set(connectionSlot, "m_lineRenderer", lineRenderer);
                 Set(connectionData, "m_" + eOrientation.ToString().ToLowerInvariant() + "ConnectionSlot", connectionSlot);
@@ -604,11 +602,6 @@ namespace ELLEDEX.DungeonHost
             return slot;
         }
 
-        private static Material MonoBehaviourSingletonMapMaterial()
-        {
-            return GameConstants.GameConstants.Instance.MapMarkerConstants.DefaultMapMaterial;
-        }
-
         private static void Connect(DungeonRoomSlot _a, DungeonRoom.SlotOrientation _eA, DungeonRoomSlot _b, DungeonRoom.SlotOrientation _eB)
         {
             DungeonRoomConnectionSlot slotA = _a.ConnectionData.GetSlotByOrientation(_eA);
@@ -621,7 +614,8 @@ namespace ELLEDEX.DungeonHost
 
         #region Rooms
 
-        private DungeonRoomData Room(string _strName, bool generic = false, bool goal = false, bool evt = false, bool challenge = false, bool shop = false, bool calm = false, bool schoolmate = false)
+        // Every room has a generic encounter; entry and exit rooms (calm) hold no fight in it.
+        private DungeonRoomData Room(string _strName, bool goal = false, bool evt = false, bool challenge = false, bool shop = false, bool calm = false, bool schoolmate = false)
         {
             DungeonRoomData room = Named(ScriptableObject.CreateInstance<DungeonRoomData>(), "RoomData_" + _strName);
             int iRoomIndex = dictRooms.Count;
@@ -632,7 +626,7 @@ namespace ELLEDEX.DungeonHost
             Set(room, "m_environmentAudioScene", SceneAsset($"Room_{_strName}_Audio", () => new GameObject("Ambience").AddComponent<AudioSource>()));
             Set(room, "m_staticEnvironmentScene", SceneAsset($"Room_{_strName}_Environment", () => new GameObject("Environment")));
 
-            EncounterDesign(room, _strName, "Generic", generic, calm ? (DungeonRoomSpawnSection.SpawnSectionType?)null : DungeonRoomSpawnSection.SpawnSectionType.GenericEnemySpawn, null);
+            EncounterDesign(room, _strName, "Generic", true, calm ? (DungeonRoomSpawnSection.SpawnSectionType?)null : DungeonRoomSpawnSection.SpawnSectionType.GenericEnemySpawn, null);
             EncounterDesign(room, _strName, "Goal", goal, DungeonRoomSpawnSection.SpawnSectionType.BossEntitySpawn, null);
             EncounterDesign(room, _strName, "Event", evt, DungeonRoomSpawnSection.SpawnSectionType.RoomEntitySpawn, "Fortuneteller");
             EncounterDesign(room, _strName, "Challenge", challenge, DungeonRoomSpawnSection.SpawnSectionType.ChallengeEnemySpawn, null);
