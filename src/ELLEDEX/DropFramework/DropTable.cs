@@ -28,22 +28,10 @@ namespace ELLEDEX.DropFramework
         {
             List<string> liDrops = new List<string>();
             List<DropTableEntry> liCandidates = m_liEntries.Where(x => x != null && x.iWeight > 0).ToList();
-            int iWeightSum = liCandidates.Sum(x => x.iWeight);
 
-            for (int iRoll = 0; iRoll < m_iRolls && iWeightSum > 0; iRoll++)
+            for (int iRoll = 0; iRoll < m_iRolls && liCandidates.Count > 0; iRoll++)
             {
-                int iValue = _random.Next(iWeightSum);
-
-                foreach (DropTableEntry entry in liCandidates)
-                {
-                    if (iValue < entry.iWeight)
-                    {
-                        liDrops.Add(entry.strItemName);
-                        break;
-                    }
-
-                    iValue -= entry.iWeight;
-                }
+                liDrops.Add(WeightedSelection.Pick(liCandidates, x => x.iWeight, _random).strItemName);
             }
 
             return liDrops;

@@ -32,26 +32,7 @@ namespace ELLEDEX.Entities
         public EntityDataSheet SelectFromWeightedPool(System.Random _random)
         {
             List<CountedDataSheetPoolEntry> liCandidates = m_liDataSheetPoolEntries.Where(x => x != null && x.EntityDataSheet != null && x.iWeight > 0).ToList();
-            int iWeightSum = liCandidates.Sum(x => x.iWeight);
-
-            if (iWeightSum <= 0)
-            {
-                return null;
-            }
-
-            int iRoll = _random.Next(iWeightSum);
-
-            foreach (CountedDataSheetPoolEntry entry in liCandidates)
-            {
-                if (iRoll < entry.iWeight)
-                {
-                    return entry.EntityDataSheet;
-                }
-
-                iRoll -= entry.iWeight;
-            }
-
-            return null;
+            return WeightedSelection.Pick(liCandidates, x => x.iWeight, _random)?.EntityDataSheet;
         }
     }
 
