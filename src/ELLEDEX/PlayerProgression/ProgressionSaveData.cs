@@ -38,12 +38,5 @@ namespace ELLEDEX.PlayerProgression
         {
             s_strRuneTraySeed = _strSeed ?? string.Empty;
         }
-
-        public static void ClearProgression()
-        {
-            s_hashUnlockedMilestones.Clear();
-            s_hashRescuedSchoolmates.Clear();
-            s_strRuneTraySeed = string.Empty;
-        }
     }
 }

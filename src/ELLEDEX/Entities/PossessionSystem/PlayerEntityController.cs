@@ -126,16 +126,6 @@ namespace ELLEDEX.Entities.PossessionSystem
             m_playerEntity.ResetEntityHealth(HealthType.Default);
         }
 
-        public void SetCompanionEntity(Entity _companionEntity)
-        {
-            m_companionEntity = _companionEntity;
-
-            if (_companionEntity != null)
-            {
-                _companionEntity.BecomeCompanion();
-            }
-        }
-
         public void TogglePauseMenu()
         {
             m_bPauseMenuOpen = !m_bPauseMenuOpen;
