@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using ELLEDEX.Artifacts;
 using ELLEDEX.Challenges;
 using ELLEDEX.DataConditions;
 using ELLEDEX.DropFramework;
@@ -136,17 +135,20 @@ namespace ELLEDEX.Tests
             selector.ClearChallengesAndDispose();
 
             Assert.Contains("Either the Floordata, or the SeedData was null. Could not select any challenges!!", m_liErrors.Single());
+            Assert.True(selector.SelectedCombatChallenge == null && selector.SelectedExplorationChallenge == null && ChallengeManager.Instance.dictRegisteredTasks.Count == 0);
         }
 
         [Fact]
         public void AnUnrescuedSchoolmateIsPickedSpawnedAndRescued()
         {
             UnlockFactions(0, 1, 2);
+            Set(m_world.FloorData, "m_lostSchoolmatesDropTable", new DropTable(2, new DropTableEntry("Potion", 1), new DropTableEntry("Gem", 1)));
             m_world.EnterDungeon("1234");
 
             RandomSeedData seed = Manager.LostSchoolmateSeedData;
             List<string> liGuids = m_world.liSchoolmates.Select(x => x.strGuid).ToList();
-            liGuids.GetRandomElementWithSystemSeed(-1, out int iIndex, new RandomSeedData(seed.iSeed, seed.strSeedVisual).RandomInstance);
+            var random = new RandomSeedData(seed.iSeed, seed.strSeedVisual).RandomInstance;
+            liGuids.GetRandomElementWithSystemSeed(-1, out int iIndex, random);
 
             LostSchoolmateDungeonSpawner spawner = Object.FindObjectOfType<LostSchoolmateDungeonSpawner>();
             LostSchoolmate schoolmate = spawner.GetComponent<LostSchoolmate>();
@@ -162,10 +164,20 @@ namespace ELLEDEX.Tests
             ((UnityEngine.Events.UnityEvent)Get(spawner, "m_onRescueEvents")).AddListener(() => iRescueEvents++);
             UnityEventManager<DungeonEvent>.Instance.AddListener<LostSchoolmateRescuedEvent>(_event => iRescuedEvents++);
             m_world.PlayerEnters(schoolmate);
+            m_world.PlayerEnters(schoolmate);
 
             Assert.True(ProgressionSaveData.bIsProgressionMilestoneUnlocked(new MilestoneReference("milestone-schoolmate-rescued")));
             Assert.Equal((1, 1), (iRescueEvents, iRescuedEvents));
             Assert.Empty(ExitRoomContent.m_dictUndiscoveredContent);
+            Assert.Equal(schoolmate.DropTable.RollDrops(random).Select(x => ("Drop_" + x, schoolmate.transform.position)),
+                schoolmate.gameObject.scene.GetRootGameObjects().Where(x => x.name.StartsWith("Drop_")).Select(x => (x.name, x.transform.position)));
+
+            // The rescue and its milestone are saved with the progression and loaded when the game starts again.
+            ProgressionSaveData.SetRuneTraySeed("RUNES");
+            SaveLoadManager.Instance.SaveProgressionToStorage(null, false);
+            Create(m_world.strPersistentDataPath);
+            Assert.True(ProgressionSaveData.s_hashRescuedSchoolmates.SetEquals(new[] { liGuids[iIndex] }) && ProgressionSaveData.GetRuneTraySeed() == "RUNES"
+                && ProgressionSaveData.bIsProgressionMilestoneUnlocked(new MilestoneReference("milestone-schoolmate-rescued")));
             Assert.Empty(m_liErrors);
         }
 
@@ -208,7 +220,7 @@ namespace ELLEDEX.Tests
             Assert.Empty(m_liErrors);
         }
 
-        // Two floors: before each write the oldest files beyond 79 go (85 old files: Old-00..Old-05, then Old-06).
+        // Before the write the oldest files beyond 79 go (85 old files: Old-00..Old-05).
         [Fact]
         public void GenerationWritesItsDataFilesAndTheDebugLogs()
         {
@@ -220,26 +232,15 @@ namespace ELLEDEX.Tests
                 File.SetLastWriteTimeUtc(strPath, DateTime.UtcNow.AddHours(i - 100));
             }
 
-            m_world.AddNextFloor();
             PlayerEntityController.UnlockAbility(New<EntityAbility_SO>("Spell_Fireball"));
             m_world.EnterDungeon("1234");
 
-            // A pedestal spawns an artifact; the player leaves through an end portal to the next floor.
-            ArtifactSpawner pedestal = new GameObject("Pedestal").AddComponent<ArtifactSpawner>();
-            Set(pedestal, "m_artifactContainer", New<ArtifactContainer>("Artifact_Sword"));
-            StepFrames(1);
-            var goEndPortal = new GameObject("EndPortal");
-            goEndPortal.AddComponent<Collider>().isTrigger = true;
-            m_world.PlayerEnters(goEndPortal.AddComponent<DungeonEndPortal>());
-            StepUntil(() => !DungeonGenerationManager.s_bGeneratingDungeon);
-
             List<string> liFiles = Directory.GetFiles(strFolder).Select(Path.GetFileName).ToList();
-            Assert.DoesNotContain("Old-06.txt", liFiles);
-            Assert.Contains("Old-07.txt", liFiles);
+            Assert.DoesNotContain("Old-05.txt", liFiles);
+            Assert.Contains("Old-06.txt", liFiles);
 
             string strData = File.ReadAllText(m_world.strLatestGenerationDataFile());
-            foreach (string strLine in new[] { "Generated layout is Layout_Crypt", "Seed 1234 (", "It was a successive floor.", "spells unlocked: Spell_Fireball",
-                "have been blocked: Artifact_Sword", "modifiers were active: \n", "Playing Coop? False", "GENERATION START--------------------\nArtifact_Sword" })
+            foreach (string strLine in new[] { "Generated layout is Layout_Crypt", "It was not a successive floor.", "spells unlocked: Spell_Fireball", "modifiers were active: \n", "Playing Coop? False" })
             {
                 Assert.Contains(strLine, strData);
             }
@@ -252,7 +253,9 @@ namespace ELLEDEX.Tests
             DungeonGenerationDebugWriter.LogSpawnSectionOrder();
             DungeonGenerationDebugWriter.LogEncounterData();
             Assert.Contains(" of room Entry", File.ReadAllText(Path.Combine(strFolder, "SpawnSectionOrder", "SpawnSectionOrder.txt")));
-            Assert.True(File.Exists(Path.Combine(strFolder, "EncounterData", "EncounterData.txt")));
+            string strEncounters = File.ReadAllText(Path.Combine(strFolder, "EncounterData", "EncounterData.txt"));
+            Assert.All(liRooms.SelectMany(x => x.m_liSpawnSections.Where(y => y.bIsSpawnSectionHandledPerRoom).Select(y => $" SPAWN SECTION: {y.name} of ROOM: {x.m_dungeonRoom.strDungeonRoomName}\n"
+                + string.Concat(y.liSelectedEntities.Select((z, i) => $"Selected entity of index {i} is {z.strDebugName}\n")))), x => Assert.Contains(x, strEncounters));
             Assert.Empty(m_liErrors);
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
+using ELLEDEX.Artifacts;
 using ELLEDEX.Audio;
 using ELLEDEX.Database;
 using ELLEDEX.DungeonHost;
@@ -105,6 +106,7 @@ namespace ELLEDEX.Tests
         public void StopTrackingAndFinishTutorialEventsDoTheirPart()
         {
             m_world.EnterDungeon("1234");
+            GameStateManager.bInTutorial = true;
             int iFinishedTutorial = 0;
             FinishTutorialDungeonGameEvent.OnFinishTutorialDungeon += () => iFinishedTutorial++;
             var stopTracking = new StopDungeonTrackingGameEvent();
@@ -117,6 +119,8 @@ namespace ELLEDEX.Tests
             Assert.False(DungeonClock.bRunning);
             Assert.True(!StatTracker.Instance.bTracking && StatTracker.Instance.bRunSuccessful);
             Assert.Equal(1, iFinishedTutorial);
+            Assert.True(!GameStateManager.bInTutorial && ProgressionSaveData.bIsProgressionMilestoneUnlocked(
+                new ScriptableObjectDatabaseEntryReference<ProgressionMilestoneBase_SO>(DungeonHostWorld.c_strTutorialMilestoneGuid)));
         }
 
         // Variety swaps in the variety bosses (Volume's power value would afford its one boss twice: it is picked once,
@@ -136,14 +140,20 @@ namespace ELLEDEX.Tests
             Assert.Equal(new[] { "sheet-hydra" }, s_liBlockedBosses);
         }
 
+        // Also the daytime (the run starts at Noon) and the artifact a pedestal spawned on the first floor.
         [Fact]
         public void ResumingTheSavedRunLoadsItsFloorModifiersBossesAndClock()
         {
             m_world.AddNextFloor();
             Toggle(DungeonModifier.Champion);
+            DaytimeManager.s_eActiveDaytime = Daytime.Noon;
             m_world.EnterDungeon("1234", true);
+            var artifact = ScriptableObject.CreateInstance<ArtifactContainer>();
+            artifact.name = "Artifact_Sword";
+            Set(new GameObject("Pedestal").AddComponent<ArtifactSpawner>(), "m_artifactContainer", artifact);
             DungeonHostWorld.StepFrames(60);
             EnterEndPortal();
+            Daytime eDaytime = DaytimeManager.s_eActiveDaytime;
             JsonNode saved = JsonNode.Parse(File.ReadAllText(strProgressionFile))[c_strRunKey];
             Assert.Equal("1234", (string)saved["m_strSeedVisual"]);
             Assert.Equal(DungeonHostWorld.c_strFloorGuid, (string)saved["m_strDungeonFloorGUID"]);
@@ -153,6 +163,7 @@ namespace ELLEDEX.Tests
             Assert.NotEmpty(liSavedBosses);
 
             DungeonHostWorld.Create(m_world.strPersistentDataPath); // the game starts again on the same save folder
+            AddressablesCatalog.RegisterAsset(artifact.name, artifact);
             Assert.True(SaveLoadManager.Instance.bTryResumeDungeonRun());
             File.Delete(strProgressionFile);
             OnPlayerEnterDungeon(s_dungeonRunSaveData.bSuccessiveFloor);
@@ -167,6 +178,10 @@ namespace ELLEDEX.Tests
             Assert.Equal(liSavedBosses.Count + 1, s_liBlockedBosses.Distinct().Count());
             Assert.False(File.Exists(strProgressionFile));
             Assert.True(DungeonClock.bRunning && DungeonClock.Elapsed > savedElapsed);
+            Assert.Equal(eDaytime, DaytimeManager.s_eActiveDaytime);
+            string strData = File.ReadAllText(m_world.strLatestGenerationDataFile());
+            Assert.Contains("have been blocked: Artifact_Sword", strData);
+            Assert.Contains("GENERATION START--------------------\nArtifact_Sword", strData);
         }
 
         [Fact]

@@ -274,6 +274,11 @@ namespace ELLEDEX.Tests
             liBosses[1].BecomeCompanion();
             Assert.True(section.liSpawnedEntities.Count == 0 && !EncounterOf(section).liEntities.Contains(liBosses[1])
                 && !((List<Entity>)Get(Room(Dir.North), "m_liRoomEntities")).Contains(liBosses[1]));
+
+            // Counting all the section's entities, a summon defeated last completes the fight.
+            Set(EncounterOf(section).liConditions[0], "m_bBossesOnly", false);
+            Defeat(Summon(section, "Bat"));
+            Assert.Equal(Enc.EncounterState.Completed, EncounterOf(section).eEncounterState);
             Assert.Empty(m_liErrors);
         }
 

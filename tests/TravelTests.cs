@@ -5,6 +5,7 @@ using ELLEDEX.DungeonHost;
 using ELLEDEX.DungeonSystem;
 using ELLEDEX.DungeonSystem.DungeonGeneration;
 using ELLEDEX.Entities;
+using ELLEDEX.Entities.PossessionSystem;
 using ELLEDEX.GameConstants;
 using ELLEDEX.SceneManagement;
 using ELLEDEX.World;
@@ -30,7 +31,13 @@ namespace ELLEDEX.Tests
             m_world.EnterDungeon("1234");
             List<DungeonRoomChangedEvent> liEvents = ListenToRoomChanges();
             DungeonRoom entry = Room("Slot_Entry"), east = Room("Slot_A1");
+            var goPlayer2 = new GameObject("Player2");
+            goPlayer2.AddComponent<Entity>();
+            Collider player2 = goPlayer2.AddComponent<Collider>();
+            goPlayer2.AddComponent<PlayerEntityController>();
 
+            // Both players walk in together: one room change.
+            entry.PortalEast.gameObject.SendMessage("OnTriggerEnter", player2);
             m_world.PlayerEnters(entry.PortalEast);
 
             AssertRoomChanged(entry, east, liEvents);
@@ -89,26 +96,25 @@ namespace ELLEDEX.Tests
             Assert.Empty(m_liErrors);
         }
 
+        // The cycled designs hold an enemy section: it selects from the room's pools, registers with the room and spawns.
         [Fact]
         public void LoadNextEncounterSceneSwapsTheNormalRoomsEncounterSceneForTheNextWrappingRound()
         {
-            List<EncounterSceneData> liScenes = m_world.dictRooms["Entry"].liGenericEncounterDesignScenes;
-            var second = new EncounterSceneData();
-            AddressablesCatalog.RegisterScene("Room_Entry_GenericEncounter2", "Room_Entry_GenericEncounter2", () => new GameObject("Encounter"));
-            DungeonHostWorld.Set(second, "m_encounterDesignScene", new AssetReferenceSceneAsset("Room_Entry_GenericEncounter2"));
-            DungeonHostWorld.Set(second, "m_environmentPropsScene", liScenes[0].EnvironmentProps);
-            liScenes.Add(second);
             m_world.EnterDungeon("1234");
-            DungeonRoomRuntimeData entry = Manager.CurrentRoomRuntimeData;
-            int iFirst = liScenes.IndexOf(entry.m_encounterSceneData);
+            m_world.PlayerEnters(Room("Slot_Entry").PortalEast);
+            DungeonRoomRuntimeData room = Manager.CurrentRoomRuntimeData;
+            List<EncounterSceneData> liScenes = room.m_roomData.liGenericEncounterDesignScenes;
+            m_world.EncounterDesign(room.m_roomData, "Second", "Generic", true, DungeonRoomSpawnSection.SpawnSectionType.GenericEnemySpawn, null);
+            int iFirst = liScenes.IndexOf(room.m_encounterSceneData);
 
             for (int i = 1; i <= 2; i++)
             {
                 Manager.LoadNextEncounterScene();
 
-                Assert.Same(liScenes[(iFirst + i) % 2], entry.m_encounterSceneData);
+                Assert.Same(liScenes[(iFirst + i) % 2], room.m_encounterSceneData);
                 Assert.True(bLoaded(liScenes[(iFirst + i) % 2].EncounterDesignScene));
                 Assert.False(bLoaded(liScenes[(iFirst + i + 1) % 2].EncounterDesignScene));
+                Assert.NotEmpty(EnterCurrentEncounter());
             }
 
             Assert.Empty(m_liErrors);

@@ -207,6 +207,9 @@ namespace ELLEDEX.DungeonHost
         {
             var constants = new DungeonGenerationConstants();
             Set(constants, "m_tutorialCompletedMilestone", new ScriptableObjectDatabaseEntryReference<ProgressionMilestoneBase_SO>(c_strTutorialMilestoneGuid));
+            ProgressionMilestoneBase_SO tutorialCompleted = Named(ScriptableObject.CreateInstance<ProgressionMilestoneBase_SO>(), "TutorialCompleted");
+            tutorialCompleted.strGuid = c_strTutorialMilestoneGuid;
+            AddressablesCatalog.RegisterAsset(c_strTutorialMilestoneGuid, tutorialCompleted);
             Set(constants, "m_introDungeonFloorData", new AssetReference(c_strFloorGuid));
             Set(constants, "m_defaultDungeonFloorData", new AssetReference(c_strFloorGuid));
             Set(constants, "m_dungeonRunsStartedStatSO", Named(ScriptableObject.CreateInstance<GameplayStat_SO>(), "DungeonRunsStarted"));
@@ -634,7 +637,7 @@ namespace ELLEDEX.DungeonHost
             return room;
         }
 
-        private void EncounterDesign(DungeonRoomData _room, string _strRoom, string _strKind, bool _bHas, DungeonRoomSpawnSection.SpawnSectionType? _eSection, string _strRoomEntity)
+        public void EncounterDesign(DungeonRoomData _room, string _strRoom, string _strKind, bool _bHas, DungeonRoomSpawnSection.SpawnSectionType? _eSection, string _strRoomEntity)
         {
             Set(_room, $"m_bHas{_strKind}Encounter", _bHas);
 

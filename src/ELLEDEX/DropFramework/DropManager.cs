@@ -9,14 +9,12 @@ namespace ELLEDEX.DropFramework
 {
     public class DropManager : MonoBehaviourSingleton<DropManager>
     {
-        public const string EXPERIENCE_DROP_NAME = "Experience";
-        public const string CURRENCY_DROP_NAME = "Currency";
+        public const string c_strExperienceDropName = "Experience";
+        public const string c_strCurrencyDropName = "Currency";
 
         private static List<GameObject> s_liDropObjects = new List<GameObject>();
 
         private Dictionary<(EntityDataSheet, int), List<string>> m_dictPredeterminedDrops = new Dictionary<(EntityDataSheet, int), List<string>>();
-
-        public static List<GameObject> liDropObjects => s_liDropObjects;
 
         public void TryPredetermineDrops(EntityDataSheet _dataSheet, RandomSeedData _seedData)
         {
@@ -41,7 +39,7 @@ namespace ELLEDEX.DropFramework
 
             if (dataSheetInstance != null && dataSheetInstance.bAllowExperienceDrop && dataSheetInstance.iExperienceDrop > 0)
             {
-                SpawnDropObject($"{EXPERIENCE_DROP_NAME} x{dataSheetInstance.iExperienceDrop}", _entity.transform.position, _entity.gameObject.scene);
+                SpawnDropObject($"{c_strExperienceDropName} x{dataSheetInstance.iExperienceDrop}", _entity.transform.position, _entity.gameObject.scene);
             }
 
             if (!bTryGetPredeterminedDrops(_entity.DataSheet, _entity.SeedData, out List<string> liDrops))

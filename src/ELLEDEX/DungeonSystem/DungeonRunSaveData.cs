@@ -7,6 +7,7 @@ using ELLEDEX.Environment;
 using ELLEDEX.SceneManagement;
 using ELLEDEX.StatTrackingSystem;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 
 namespace ELLEDEX.DungeonSystem
 {
@@ -87,6 +88,12 @@ namespace ELLEDEX.DungeonSystem
         public List<string> GetBlockedBosses()
         {
             return new List<string>(m_liBlockedBosses);
+        }
+
+        // The blocked artifacts are saved by name, their address in the Addressables catalog.
+        public List<ArtifactContainer> GetBlockedArtifacts()
+        {
+            return m_liBlockedArtifacts.Select(x => Addressables.LoadAssetAsync<ArtifactContainer>(x).WaitForCompletion()).Where(x => x != null).ToList();
         }
 
         // A loaded run resumes in the core scene of its floor.

@@ -19,7 +19,6 @@ namespace ELLEDEX.LostSchoolmates
         public LostSchoolmate_SO SchoolmateSO => m_schoolmateSO;
         // No schoolmate loaded is the final schoolmate: generation leaves the GUID empty when none is left to rescue.
         public bool bIsFinalSchoolmate => m_schoolmateSO == null || m_schoolmateSO.bIsFinalSchoolmate;
-        public bool bRescued => m_bRescued;
         public RandomSeedData SeedData => m_seedData;
         public DropTable DropTable => m_dropTable;
 
@@ -47,6 +46,14 @@ namespace ELLEDEX.LostSchoolmates
             if (m_schoolmateSO != null && !string.IsNullOrEmpty(m_schoolmateSO.strGuid))
             {
                 ProgressionSaveData.s_hashRescuedSchoolmates.Add(m_schoolmateSO.strGuid);
+            }
+
+            if (m_dropTable != null && m_seedData != null)
+            {
+                foreach (string strDrop in m_dropTable.RollDrops(m_seedData.RandomInstance))
+                {
+                    DropManager.Instance.SpawnDropObject(strDrop, transform.position, gameObject.scene);
+                }
             }
 
             OnSchoolmateRescued?.Invoke();

@@ -6,9 +6,9 @@ namespace ELLEDEX.PlayerProgression
 {
     public static class ProgressionSaveData
     {
-        private static readonly HashSet<string> s_hashUnlockedMilestones = new HashSet<string>();
         private static string s_strRuneTraySeed = string.Empty;
 
+        public static HashSet<string> s_hashUnlockedMilestones = new HashSet<string>();
         public static HashSet<string> s_hashRescuedSchoolmates = new HashSet<string>();
 
         public static bool bUnlockProgressionMilestone(ProgressionMilestoneBase_SO _milestone)

@@ -1,12 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization.Metadata;
+using ELLEDEX.Artifacts;
 using ELLEDEX.DungeonSystem;
 using ELLEDEX.DungeonSystem.DungeonGeneration;
+using ELLEDEX.Environment;
 using ELLEDEX.GameConstants;
+using ELLEDEX.PlayerProgression;
 using LB_Utility.Singletons;
 using UnityEngine;
 
@@ -16,6 +20,9 @@ namespace ELLEDEX.SaveLoad
     {
         private const string c_strProgressionFileName = "ProgressionData.json";
         private const string c_strDungeonRunSaveDataKey = "DungeonRunSaveData";
+        private const string c_strUnlockedMilestonesKey = "UnlockedMilestones";
+        private const string c_strRescuedSchoolmatesKey = "RescuedSchoolmates";
+        private const string c_strRuneTraySeedKey = "RuneTraySeed";
 
         // As Unity's serializer: public and [SerializeField] fields are saved, properties are not.
         private static readonly JsonSerializerOptions s_jsonOptions = new JsonSerializerOptions
@@ -84,13 +91,11 @@ namespace ELLEDEX.SaveLoad
                 SaveProgressionData(c_strDungeonRunSaveDataKey, DungeonGenerationManager.s_dungeonRunSaveData);
             }
 
+            SaveProgressionData(c_strUnlockedMilestonesKey, ProgressionSaveData.s_hashUnlockedMilestones);
+            SaveProgressionData(c_strRescuedSchoolmatesKey, ProgressionSaveData.s_hashRescuedSchoolmates);
+            SaveProgressionData(c_strRuneTraySeedKey, ProgressionSaveData.GetRuneTraySeed());
+
             Directory.CreateDirectory(Application.persistentDataPath);
-
-            if (_bKeepBackup && File.Exists(strProgressionFilePath))
-            {
-                File.Copy(strProgressionFilePath, strProgressionFilePath + ".bak", true);
-            }
-
             File.WriteAllText(strProgressionFilePath, m_progressionData.ToJsonString(s_jsonOptions));
             _onFinished?.Invoke();
         }
@@ -112,6 +117,10 @@ namespace ELLEDEX.SaveLoad
             {
                 Debug.LogException(e);
             }
+
+            ProgressionSaveData.s_hashUnlockedMilestones = LoadProgressionDataWithKey(c_strUnlockedMilestonesKey, new HashSet<string>());
+            ProgressionSaveData.s_hashRescuedSchoolmates = LoadProgressionDataWithKey(c_strRescuedSchoolmatesKey, new HashSet<string>());
+            ProgressionSaveData.SetRuneTraySeed(LoadProgressionDataWithKey(c_strRuneTraySeedKey, string.Empty));
         }
 
         // Continues a saved dungeon run: the next dungeon entry loads its floor with its seed.
@@ -125,6 +134,8 @@ namespace ELLEDEX.SaveLoad
             }
 
             RandomSeedManager.Instance.SetCurrentSeed(dungeonRunSaveData.strSeedVisual);
+            DaytimeManager.s_eActiveDaytime = dungeonRunSaveData.eDaytime;
+            ArtifactSpawner.s_liSpawnedArtifacts = dungeonRunSaveData.GetBlockedArtifacts();
             DungeonGenerationManager.AssignLoadedDungeonRunSaveData(dungeonRunSaveData);
             return true;
         }

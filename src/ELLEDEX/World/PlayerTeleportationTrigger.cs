@@ -20,7 +20,7 @@ namespace ELLEDEX.World
 
         private void OnTriggerEnter(Collider _other)
         {
-            if (m_targetSpawnData == null || !Entity.bIsPlayerCollider(_other))
+            if (m_targetSpawnData == null || !Entity.bIsPlayerCollider(_other) || EntityPossessionManager.Instance.bTeleporting)
             {
                 return;
             }

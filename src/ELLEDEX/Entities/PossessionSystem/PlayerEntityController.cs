@@ -115,7 +115,7 @@ namespace ELLEDEX.Entities.PossessionSystem
         {
             if (s_bDropCurrencyUponDefeat)
             {
-                MonoBehaviourSingleton<DropManager>.Instance?.SpawnDropObject(DropManager.CURRENCY_DROP_NAME, transform.position, gameObject.scene);
+                MonoBehaviourSingleton<DropManager>.Instance?.SpawnDropObject(DropManager.c_strCurrencyDropName, transform.position, gameObject.scene);
             }
 
             PlayerEntitySpawner.OnPlayerEntityDefeated(_entity);

@@ -136,10 +136,13 @@ namespace ELLEDEX.DungeonSystem
         public static void WriteEncounterData(DungeonRoom _dungeonRoom, DungeonRoomSpawnSection _spawnSection, List<SpawnSectionSpawnData> _liSpawnSectionData)
         {
             DebugWriter.AddDebugLine("\n SPAWN SECTION: " + _spawnSection.name + " of ROOM: " + _dungeonRoom.strDungeonRoomName);
+            m_liEncounterSpawns.Add("\n SPAWN SECTION: " + _spawnSection.name + " of ROOM: " + _dungeonRoom.strDungeonRoomName);
             for(int i = 0; i < _liSpawnSectionData.Count; i++){
                 DebugWriter.AddDebugLine(string.Format("Selected entity of index {0} is {1}", i, _liSpawnSectionData[i].m_dataSheet.strDebugName));
+                m_liEncounterSpawns.Add(string.Format("Selected entity of index {0} is {1}", i, _liSpawnSectionData[i].m_dataSheet.strDebugName));
             }
             DebugWriter.AddDebugLine("\n");
+            m_liEncounterSpawns.Add("\n");
         }
 
         public static void LogEncounterData()

@@ -87,6 +87,14 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
             }
         }
 
+        private bool bIsEncounterRequired
+        {
+            get
+            {
+                return bIsEnemySpawnType || bIsBossEntitySpawnType || bIsSecretSpawnRewardType;
+            }
+        }
+
         private bool bIsSecretSpawnRewardType
         {
             get
@@ -274,6 +282,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
                     m_liSpawnedEntities = new List<Entity>();
                 }
 
+                _event.m_entitySender.OnEntityDefeated += InvokeEntityDefeatEvent;
                 m_liSpawnedEntities.Add(_event.m_entitySender);
             }
         }

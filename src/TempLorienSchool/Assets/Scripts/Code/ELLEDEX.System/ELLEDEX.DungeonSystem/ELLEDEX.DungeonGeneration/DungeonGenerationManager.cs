@@ -400,7 +400,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
 			s_dungeonGenerationStarted?.Invoke();
 			
-			DebugHelper.Log("Player entered Dungeon Floor " + m_floorData?.name + ".", LogPrefix.Dungeon);
+			DebugHelper.Log("Player entered Dungeon Floor " + m_floorData.name + ".", LogPrefix.Dungeon);
 
 			if (s_bSuccessiveFloor)
 			{
@@ -461,7 +461,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 				return;
 			}
 			
-			DebugHelper.Log("Player entered Dungeon Floor " + m_floorData?.name + ".", LogPrefix.Dungeon);
+			DebugHelper.Log("Player entered Dungeon Floor " + m_floorData.name + ".", LogPrefix.Dungeon);
 
 			if (s_bSuccessiveFloor)
 			{
@@ -654,7 +654,14 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 				() =>
 				{
 					EncounterSceneData nextEncounter = CurrentRoomRuntimeData.m_roomData.liGenericEncounterDesignScenes[iNextIndex];
-					UnitySceneManager.LoadScene(nextEncounter.EncounterDesignScene);
+					m_iSceneLoadingCounter = m_runtimeCollection.m_liRuntimeData.IndexOf(CurrentRoomRuntimeData);
+					CreateEnemyPools();
+					UnitySceneManager.LoadScene(nextEncounter.EncounterDesignScene,
+						() =>
+						{
+							ClearEnemyPools();
+							m_iSceneLoadingCounter = 0;
+						});
 					CurrentRoomRuntimeData.m_encounterSceneData = nextEncounter;
 				});
 		}
