@@ -80,7 +80,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public AsyncOperationStatus Status => m_operation?.m_eStatus ?? AsyncOperationStatus.None;
         public T Result => m_operation != null ? m_operation.m_result : default;
-        public bool IsDone => m_operation != null;
         public bool IsValid() => m_operation != null && !m_operation.m_bReleased;
         public T WaitForCompletion() => Result;
 
@@ -150,29 +149,14 @@ namespace UnityEngine.AddressableAssets
                 : Failed<T>($"InvalidKeyException: No asset of type {typeof(T).Name} found for key '{strKey}'.");
         }
 
-        public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Transform parent = null)
+        public static AsyncOperationHandle<GameObject> InstantiateAsync(object key)
         {
             string strKey = KeyOf(key);
             AddressablesCatalog.Entry entry = AddressablesCatalog.Get(strKey);
             GameObject goInstance = null;
             if (entry?.m_buildPrefab != null)
             {
-                Engine.BuildHeld(() =>
-                {
-                    goInstance = entry.m_buildPrefab();
-                    if (goInstance != null && parent != null)
-                    {
-                        goInstance.transform.SetParent(parent, false);
-                    }
-                });
-            }
-            else if (entry?.m_asset is GameObject goTemplate)
-            {
-                goInstance = Object.Instantiate(goTemplate);
-                if (parent != null)
-                {
-                    goInstance.transform.SetParent(parent, false);
-                }
+                Engine.BuildHeld(() => goInstance = entry.m_buildPrefab());
             }
             return goInstance != null ? Succeeded(goInstance) : Failed<GameObject>($"InvalidKeyException: No prefab found for key '{strKey}'.");
         }
@@ -186,17 +170,6 @@ namespace UnityEngine.AddressableAssets
                 return Failed<SceneInstance>($"InvalidKeyException: No scene found for key '{strKey}'.");
             }
             Scene scene = new Scene(SceneRegistry.Create(entry.m_strSceneName).m_iHandle);
-            if (loadMode == LoadSceneMode.Single)
-            {
-                foreach (int iHandle in SceneRegistry.LoadedHandles())
-                {
-                    if (iHandle != scene.handle)
-                    {
-                        SceneRegistry.Unload(iHandle);
-                    }
-                }
-                SceneManager.SetActiveScene(scene);
-            }
             List<Component> liBuilt = Engine.BuildHeld(entry.m_buildScene, scene.handle);
             liBuilt.ForEach(Engine.TryStart);
             return Succeeded(new SceneInstance { Scene = scene });

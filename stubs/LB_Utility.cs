@@ -94,13 +94,7 @@ namespace LB_Utility.Unity
 {
     public enum LogPrefix
     {
-        General,
-        Dungeon,
-        Entities,
-        SceneManagement,
-        SaveLoad,
-        Audio,
-        UI
+        Dungeon
     }
 
     public static class DebugHelper
@@ -112,8 +106,6 @@ namespace LB_Utility.Unity
     public static class DebugWriter
     {
         private static readonly List<string> s_liLines = new List<string>();
-
-        public static IReadOnlyList<string> liDebugLines => s_liLines;
 
         public static void AddDebugLine(string line) => s_liLines.Add(line);
 
@@ -208,7 +200,6 @@ namespace LB_Utility.Unity.ScriptableObjectVariables
         [SerializeField]
         private bool m_bInitialValue;
 
-        public bool InitialValue => m_bInitialValue;
         public bool RuntimeValue { get; set; }
 
         private void OnEnable() => RuntimeValue = m_bInitialValue;
@@ -222,8 +213,6 @@ namespace LB_Utility.Unity.Clock
     {
         private TimeSpan m_elapsedBase;
         private float m_fStartTime;
-
-        public IngameClock() : this(TimeSpan.Zero) { }
 
         public IngameClock(TimeSpan elapsed)
         {

@@ -8,8 +8,7 @@ namespace TNRD.Utilities
     {
         public enum ShapeIcon
         {
-            CircleGray, CircleBlue, CircleTeal, CircleGreen, CircleYellow, CircleOrange, CircleRed, CirclePurple,
-            DiamondGray, DiamondBlue, DiamondTeal, DiamondGreen, DiamondYellow, DiamondOrange, DiamondRed, DiamondPurple
+            DiamondGray, DiamondGreen, DiamondOrange
         }
 
         private static readonly Dictionary<GameObject, ShapeIcon> s_dictIcons = new Dictionary<GameObject, ShapeIcon>();

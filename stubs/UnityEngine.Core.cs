@@ -27,8 +27,6 @@ namespace UnityEngine
         internal virtual void SetName(string _strName) => m_strName = _strName ?? string.Empty;
         internal void NewInstanceId() => m_iInstanceId = ++s_iNextInstanceId;
 
-        public int GetInstanceID() => m_iInstanceId;
-
         internal static bool bIsNull(Object _obj) => (object)_obj == null || _obj.m_bDestroyed;
 
         public static bool operator ==(Object _a, Object _b)
@@ -181,7 +179,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type) => Engine.CreateScriptableObject(type);
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_parent;
         internal readonly List<Transform> m_liChildren = new List<Transform>();
@@ -248,8 +246,6 @@ namespace UnityEngine
             this.rotation = rotation;
             this.position = position;
         }
-
-        public IEnumerator GetEnumerator() => m_liChildren.ToList().GetEnumerator();
     }
 
     // The stand-in's runtime: object registry, message dispatch, lifecycle, serializer defaults and cloning.
@@ -689,89 +685,37 @@ namespace UnityEngine
             {
                 throw new ArgumentException("The Object you want to instantiate is null.");
             }
-            switch (_original)
+            Object clone = (Object)s_miMemberwiseClone.Invoke(_original, null);
+            clone.NewInstanceId();
+            CopyFields(clone, 0);
+            clone.name = _original.name + "(Clone)";
+            if (clone is ScriptableObject)
             {
-                case GameObject go:
-                    return CloneGameObject(go, new Dictionary<Object, Object>());
-                case Component c:
-                    Dictionary<Object, Object> dictMap = new Dictionary<Object, Object>();
-                    CloneGameObject(c.m_gameObject, dictMap);
-                    return dictMap[c];
-                default:
-                    Object clone = (Object)s_miMemberwiseClone.Invoke(_original, null);
-                    clone.NewInstanceId();
-                    CopyFields(clone, null, 0);
-                    clone.name = _original.name + "(Clone)";
-                    if (clone is ScriptableObject)
-                    {
-                        Send(clone, "Awake");
-                        Send(clone, "OnEnable");
-                    }
-                    return clone;
+                Send(clone, "Awake");
+                Send(clone, "OnEnable");
             }
+            return clone;
         }
 
-        private static GameObject CloneGameObject(GameObject _src, Dictionary<Object, Object> _dictMap)
-        {
-            GameObject goClone = null;
-            BuildHeld(() =>
-            {
-                List<Component> liClones = new List<Component>();
-                goClone = CloneNode(_src, null, _dictMap, liClones);
-                goClone.m_transform.localPosition = _src.m_transform.position;
-                goClone.m_transform.localRotation = _src.m_transform.rotation;
-                liClones.ForEach(_c => CopyFields(_c, _dictMap, 0));
-            });
-            goClone.name = _src.name + "(Clone)";
-            return goClone;
-        }
-
-        private static GameObject CloneNode(GameObject _src, Transform _parent, Dictionary<Object, Object> _dictMap, List<Component> _liClones)
-        {
-            GameObject go = new GameObject(_src.name) { layer = _src.layer, m_bActiveSelf = _src.m_bActiveSelf };
-            _dictMap[_src] = go;
-            _dictMap[_src.m_transform] = go.m_transform;
-            if (_parent != null)
-            {
-                go.m_transform.SetParent(_parent, false);
-            }
-            go.m_transform.localPosition = _src.m_transform.localPosition;
-            go.m_transform.localRotation = _src.m_transform.localRotation;
-            foreach (Component c in _src.m_liComponents.Where(_c => !(_c is Transform)))
-            {
-                Component clone = (Component)s_miMemberwiseClone.Invoke(c, null);
-                clone.NewInstanceId();
-                clone.m_bDestroyed = clone.m_bDestroying = clone.m_bAwoken = clone.m_bEnableActive = clone.m_bStarted = clone.m_bPending = false;
-                Attach(go, clone);
-                _dictMap[c] = clone;
-                _liClones.Add(clone);
-            }
-            foreach (Transform child in _src.m_transform.m_liChildren.ToList())
-            {
-                CloneNode(child.m_gameObject, go.m_transform, _dictMap, _liClones);
-            }
-            return go;
-        }
-
-        private static void CopyFields(object _target, Dictionary<Object, Object> _dictMap, int _iDepth)
+        private static void CopyFields(object _target, int _iDepth)
         {
             for (Type t = _target.GetType(); t != null && !s_hashEngineBases.Contains(t); t = t.BaseType)
             {
                 foreach (FieldInfo fi in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    fi.SetValue(_target, CopyValue(fi.GetValue(_target), _dictMap, _iDepth));
+                    fi.SetValue(_target, CopyValue(fi.GetValue(_target), _iDepth));
                 }
             }
         }
 
-        private static object CopyValue(object _value, Dictionary<Object, Object> _dictMap, int _iDepth)
+        private static object CopyValue(object _value, int _iDepth)
         {
             switch (_value)
             {
                 case null:
                     return null;
                 case Object obj:
-                    return _dictMap != null && _dictMap.TryGetValue(obj, out Object mapped) ? mapped : obj;
+                    return obj;
                 case Delegate _:
                     return null;
                 case string _:
@@ -787,7 +731,7 @@ namespace UnityEngine
                 Array copy = Array.CreateInstance(t.GetElementType(), ar.Length);
                 for (int i = 0; i < ar.Length; i++)
                 {
-                    copy.SetValue(CopyValue(ar.GetValue(i), _dictMap, _iDepth + 1), i);
+                    copy.SetValue(CopyValue(ar.GetValue(i), _iDepth + 1), i);
                 }
                 return copy;
             }
@@ -798,7 +742,7 @@ namespace UnityEngine
                 {
                     if (!(item is Delegate))
                     {
-                        copy.Add(CopyValue(item, _dictMap, _iDepth + 1));
+                        copy.Add(CopyValue(item, _iDepth + 1));
                     }
                 }
                 return copy;
@@ -808,7 +752,7 @@ namespace UnityEngine
                 IDictionary copy = (IDictionary)Activator.CreateInstance(t);
                 foreach (DictionaryEntry entry in (IDictionary)_value)
                 {
-                    copy[CopyValue(entry.Key, _dictMap, _iDepth + 1)] = CopyValue(entry.Value, _dictMap, _iDepth + 1);
+                    copy[CopyValue(entry.Key, _iDepth + 1)] = CopyValue(entry.Value, _iDepth + 1);
                 }
                 return copy;
             }
@@ -819,7 +763,7 @@ namespace UnityEngine
             if (Serializer.bIsSerializableClass(t))
             {
                 object copy = s_miMemberwiseClone.Invoke(_value, null);
-                CopyFields(copy, _dictMap, _iDepth + 1);
+                CopyFields(copy, _iDepth + 1);
                 return copy;
             }
             return _value;

@@ -26,7 +26,6 @@ namespace UnityEngine.SceneManagement
         public int handle => m_iHandle;
         public string name => Data?.m_strName;
         public bool isLoaded => Data != null;
-        public int rootCount => Data?.m_liRoots.Count(_go => !_go.m_bDestroyed) ?? 0;
 
         public bool IsValid() => Data != null;
 
@@ -80,8 +79,6 @@ namespace UnityEngine.SceneManagement
         }
 
         internal static SceneData Get(int _iHandle) => s_dictScenes.TryGetValue(_iHandle, out SceneData data) ? data : null;
-
-        internal static IEnumerable<int> LoadedHandles() => s_liLoadOrder.Select(_data => _data.m_iHandle).ToList();
 
         internal static bool Unload(int _iHandle)
         {

@@ -20,7 +20,6 @@ namespace UnityEngine
         }
 
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
-        public static Vector3 one => new Vector3(1f, 1f, 1f);
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -34,12 +33,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Vector3 lhs, Vector3 rhs) => !(lhs == rhs);
-
-        public static float Distance(Vector3 a, Vector3 b)
-        {
-            Vector3 v = a - b;
-            return (float)Math.Sqrt(v.x * v.x + v.y * v.y + v.z * v.z);
-        }
 
         public bool Equals(Vector3 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
         public override bool Equals(object other) => other is Vector3 v && Equals(v);
@@ -101,8 +94,6 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public static bool operator ==(Color lhs, Color rhs)
         {
@@ -136,13 +127,9 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, $"{exception.GetType().Name}: {exception.Message}", exception.StackTrace ?? string.Empty);
-        public static void LogException(Exception exception, Object context) => LogException(exception);
 
         // Pauses the editor in Unity; there is no editor here.
         public static void Break() { }
@@ -385,9 +372,7 @@ namespace UnityEngine.Video
         public bool isPlaying { get; private set; }
 
         public void EnableAudioTrack(ushort trackIndex, bool enabled) => m_dictEnabledTracks[trackIndex] = enabled;
-        public bool IsAudioTrackEnabled(ushort trackIndex) => m_dictEnabledTracks.TryGetValue(trackIndex, out bool bEnabled) && bEnabled;
         public void SetTargetAudioSource(ushort trackIndex, AudioSource source) => m_dictTargetSources[trackIndex] = source;
-        public AudioSource GetTargetAudioSource(ushort trackIndex) => m_dictTargetSources.TryGetValue(trackIndex, out AudioSource source) ? source : null;
 
         public void Prepare()
         {
@@ -415,8 +400,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> m_liListeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => m_liListeners.Add(call);
-        public void RemoveListener(UnityAction call) => m_liListeners.Remove(call);
-        public void RemoveAllListeners() => m_liListeners.Clear();
 
         public void Invoke()
         {

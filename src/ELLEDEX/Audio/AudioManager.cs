@@ -8,9 +8,7 @@ namespace ELLEDEX.Audio
     {
         private readonly List<AudioMixerSnapshot> m_liActiveAudioSnapshots = new List<AudioMixerSnapshot>();
 
-        public IReadOnlyList<AudioMixerSnapshot> liActiveAudioSnapshots => m_liActiveAudioSnapshots;
         public AudioMixerSnapshot CurrentAudioSnapshot => m_liActiveAudioSnapshots.Count > 0 ? m_liActiveAudioSnapshots[^1] : null;
-        public float fLastTransitionTime { get; private set; }
 
         public void AddActiveAudioSnapshot(AudioMixerSnapshot _snapshot, float _fTransitionTime)
         {
@@ -21,15 +19,11 @@ namespace ELLEDEX.Audio
 
             m_liActiveAudioSnapshots.Remove(_snapshot);
             m_liActiveAudioSnapshots.Add(_snapshot);
-            fLastTransitionTime = _fTransitionTime;
         }
 
         public void RemoveActiveAudioSnapshot(AudioMixerSnapshot _snapshot, float _fTransitionTime)
         {
-            if (m_liActiveAudioSnapshots.Remove(_snapshot))
-            {
-                fLastTransitionTime = _fTransitionTime;
-            }
+            m_liActiveAudioSnapshots.Remove(_snapshot);
         }
     }
 }

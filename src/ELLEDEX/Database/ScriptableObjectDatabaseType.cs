@@ -2,7 +2,6 @@ namespace ELLEDEX.Database
 {
     public enum ScriptableObjectDatabaseType
     {
-        LostSchoolmates,
-        ProgressionMilestones
+        LostSchoolmates
     }
 }

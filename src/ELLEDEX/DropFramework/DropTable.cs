@@ -11,7 +11,6 @@ namespace ELLEDEX.DropFramework
         [SerializeField] private int m_iRolls = 1;
         [SerializeField] private List<DropTableEntry> m_liEntries = new List<DropTableEntry>();
 
-        public int iRolls => m_iRolls;
         public List<DropTableEntry> liEntries => m_liEntries;
 
         public DropTable()

@@ -26,7 +26,6 @@ namespace ELLEDEX.Encounter
         private List<Entity> m_liEntities = new List<Entity>();
 
         public EncounterState eEncounterState => m_eEncounterState;
-        public bool bInitialized => m_bInitialized;
         public RandomSeedData SeedData => m_seedData;
         public List<EncounterDataConditionBase> liConditions => m_liConditions;
         public List<Entity> liEntities => m_liEntities;

@@ -210,24 +210,12 @@ namespace ELLEDEX.Entities
 
         public void RemoveAllEffectGroups(EntityEffectRemovalData _removalData)
         {
-            RemoveEffectGroups(_removalData, _effectGroup => true);
+            m_liEffectGroups.Clear();
         }
 
         public void RemoveAllEffectGroupsOfOwner(EntityEffectRemovalData _removalData, Entity _owner)
         {
-            RemoveEffectGroups(_removalData, _effectGroup => _effectGroup.Owner == _owner);
-        }
-
-        private void RemoveEffectGroups(EntityEffectRemovalData _removalData, Predicate<EntityEffectGroup> _match)
-        {
-            for (int i = m_liEffectGroups.Count - 1; i >= 0; i--)
-            {
-                if (_match(m_liEffectGroups[i]))
-                {
-                    m_liEffectGroups[i].OnRemoved(_removalData);
-                    m_liEffectGroups.RemoveAt(i);
-                }
-            }
+            m_liEffectGroups.RemoveAll(_effectGroup => _effectGroup.Owner == _owner);
         }
 
         #endregion

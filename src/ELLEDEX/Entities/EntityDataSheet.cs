@@ -29,7 +29,6 @@ namespace ELLEDEX.Entities
         public int iTier => m_iTier;
         public int iExperienceDrop => m_iExperienceDrop;
         public DropTable DropTable => m_dropTable;
-        public float fCurrentHealth => m_fCurrentHealth;
         public float fMaxHealth => m_fMaxHealthOverride >= 0f ? m_fMaxHealthOverride : fGetMaxHealth(GameStateManager.bPlayingCoop);
 
         public bool bAllowExperienceDrop

@@ -22,7 +22,6 @@ namespace ELLEDEX.Entities
 
         public List<Entity> liActiveEntities => m_liActiveEntities;
         public List<Entity> liActivePlayerEntities => m_liActivePlayerEntities;
-        public bool bAgentsEnabled => m_bAgentsEnabled;
 
         public Entity SpawnEntity(EntityDataSheet _dataSheet, Transform _tSpawnPoint, Vector3 _v3Offset, Scene _scene)
         {

@@ -7,9 +7,7 @@ namespace ELLEDEX.LineOfSight
     {
         public enum LineOfSightObjectType
         {
-            Enemy,
-            Companion,
-            Interactable
+            Enemy
         }
 
         LineOfSightObjectType ILineOfSightObjectType { get; }

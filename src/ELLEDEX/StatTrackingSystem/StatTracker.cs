@@ -54,11 +54,6 @@ namespace ELLEDEX.StatTrackingSystem
             m_trackingData.ModifyStat(_stat.name, _iAmount);
         }
 
-        public int iGetStatValue(GameplayStat_SO _stat)
-        {
-            return _stat == null ? 0 : m_trackingData.iGetStatValue(_stat.name);
-        }
-
         public StatTrackingData CopyTrackingData()
         {
             return new StatTrackingData(m_trackingData);

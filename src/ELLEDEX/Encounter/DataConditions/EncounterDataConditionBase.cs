@@ -8,14 +8,10 @@ namespace ELLEDEX.Encounter.DataConditions
     {
         [NonSerialized] private Encounter m_encounter;
         [NonSerialized] private bool m_bListening;
-        [NonSerialized] private bool m_bConditionMet;
-
-        public bool bConditionMet => m_bConditionMet;
 
         public bool bUpdateConditionMetState(Encounter _checkSource = null)
         {
-            m_bConditionMet = bGetConditionMetStateInternal(m_encounter, _checkSource);
-            return m_bConditionMet;
+            return bGetConditionMetStateInternal(m_encounter, _checkSource);
         }
 
         internal void StartListening(Encounter _encounter)

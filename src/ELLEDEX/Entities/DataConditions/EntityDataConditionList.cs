@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ELLEDEX.DataConditions;
-using ELLEDEX.Keywords;
 using UnityEngine;
 
 namespace ELLEDEX.Entities.DataConditions
@@ -11,10 +10,7 @@ namespace ELLEDEX.Entities.DataConditions
     {
         [SerializeField] private List<EntityDataCondition> m_liConditions = new List<EntityDataCondition>();
 
-        private bool m_bConditionsMet;
-
         public List<EntityDataCondition> liConditions => m_liConditions;
-        public bool bConditionsMet => m_bConditionsMet;
 
         public EntityDataConditionList()
         {
@@ -22,8 +18,7 @@ namespace ELLEDEX.Entities.DataConditions
 
         public bool bUpdateConditionStates(Entity _target)
         {
-            m_bConditionsMet = m_liConditions.TrueForAll(x => x == null || x.bIsMet(_target));
-            return m_bConditionsMet;
+            return m_liConditions.TrueForAll(x => x == null || x.bIsMet(_target));
         }
     }
 
@@ -32,28 +27,23 @@ namespace ELLEDEX.Entities.DataConditions
     {
         public enum ConditionType
         {
-            HasAffiliation,
-            TierAtLeast,
-            IsCompanion,
-            IsDefeated
+            HasAffiliation
         }
 
         [SerializeField] private ConditionType m_eConditionType;
         [SerializeField] private GenericDataConditionComparers.IsComparer m_eComparer;
         [SerializeField] private EntityDataEnums.Affiliation m_eAffiliation;
-        [SerializeField] private int m_iTier;
 
         public EntityDataCondition()
         {
         }
 
         public EntityDataCondition(ConditionType _eConditionType, GenericDataConditionComparers.IsComparer _eComparer,
-            EntityDataEnums.Affiliation _eAffiliation = EntityDataEnums.Affiliation.Player, int _iTier = 0)
+            EntityDataEnums.Affiliation _eAffiliation = EntityDataEnums.Affiliation.Player)
         {
             m_eConditionType = _eConditionType;
             m_eComparer = _eComparer;
             m_eAffiliation = _eAffiliation;
-            m_iTier = _iTier;
         }
 
         public bool bIsMet(Entity _target)
@@ -63,13 +53,7 @@ namespace ELLEDEX.Entities.DataConditions
                 return false;
             }
 
-            bool bValue = m_eConditionType switch
-            {
-                ConditionType.HasAffiliation => _target.eGetAffiliation() == m_eAffiliation,
-                ConditionType.TierAtLeast => _target.DataSheetInstance != null && _target.DataSheetInstance.iTier >= m_iTier,
-                ConditionType.IsCompanion => _target.bHasKeyword<CompanionKeyword>(),
-                _ => _target.bDefeated
-            };
+            bool bValue = m_eConditionType == ConditionType.HasAffiliation && _target.eGetAffiliation() == m_eAffiliation;
 
             return GenericDataConditionComparers.bCompare(bValue, m_eComparer);
         }

@@ -18,13 +18,10 @@ namespace ELLEDEX.Entities.PossessionSystem
         [SerializeField] private Entity m_companionEntity;
 
         private Entity m_playerEntity;
-        private int m_iPlayerIndex = -1;
         private bool m_bActive;
         private bool m_bPauseMenuOpen;
 
-        public Entity PlayerEntity => m_playerEntity;
         public Entity CompanionEntity => m_companionEntity;
-        public int iPlayerIndex => m_iPlayerIndex;
 
         public static IEnumerable<EntityAbility_SO> GetUnlockedAbilities()
         {
@@ -72,7 +69,6 @@ namespace ELLEDEX.Entities.PossessionSystem
             }
 
             EntityPossessionManager.Instance?.UnregisterPlayerController(this);
-            m_iPlayerIndex = -1;
         }
 
         private void RegisterWithEntityManager()
@@ -108,7 +104,7 @@ namespace ELLEDEX.Entities.PossessionSystem
                 return;
             }
 
-            m_iPlayerIndex = EntityPossessionManager.Instance.RegisterPlayerController(this);
+            EntityPossessionManager.Instance.RegisterPlayerController(this);
         }
 
         private void OnPlayerEntityDefeated(Entity _entity)

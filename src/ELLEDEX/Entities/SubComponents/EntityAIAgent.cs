@@ -5,7 +5,5 @@ namespace ELLEDEX.Entities.SubComponents
     public class EntityAIAgent : MonoBehaviour
     {
         public bool m_bLocalAIEnabled = true;
-
-        public bool bIsAIActive => isActiveAndEnabled && m_bLocalAIEnabled;
     }
 }

@@ -4,13 +4,10 @@ namespace ELLEDEX.Entities.Effects.EffectGroup
     {
         public enum RemovalReason
         {
-            Dispose,
-            Expired
+            Dispose
         }
 
         private RemovalReason m_eRemovalReason;
-
-        public RemovalReason eRemovalReason => m_eRemovalReason;
 
         public EntityEffectRemovalData(RemovalReason _eRemovalReason)
         {
