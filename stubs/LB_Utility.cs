@@ -52,9 +52,9 @@ namespace LB_Utility.Unity.EventManager
     {
         private readonly Dictionary<Type, List<(Delegate original, Action<T> invoke)>> m_dictListeners = new Dictionary<Type, List<(Delegate, Action<T>)>>();
 
-        public void AddListener<E>(Action<E> listener) where E : T
+        public void AddListener<E>(Action<E> _listener) where E : T
         {
-            if (listener == null)
+            if (_listener == null)
             {
                 return;
             }
@@ -63,27 +63,27 @@ namespace LB_Utility.Unity.EventManager
                 liListeners = new List<(Delegate, Action<T>)>();
                 m_dictListeners[typeof(E)] = liListeners;
             }
-            if (!liListeners.Any(_entry => _entry.original.Equals(listener)))
+            if (!liListeners.Any(_entry => _entry.original.Equals(_listener)))
             {
-                liListeners.Add((listener, _event => listener((E)_event)));
+                liListeners.Add((_listener, _event => _listener((E)_event)));
             }
         }
 
-        public void RemoveListener<E>(Action<E> listener) where E : T
+        public void RemoveListener<E>(Action<E> _listener) where E : T
         {
-            if (listener != null && m_dictListeners.TryGetValue(typeof(E), out List<(Delegate original, Action<T> invoke)> liListeners))
+            if (_listener != null && m_dictListeners.TryGetValue(typeof(E), out List<(Delegate original, Action<T> invoke)> liListeners))
             {
-                liListeners.RemoveAll(_entry => _entry.original.Equals(listener));
+                liListeners.RemoveAll(_entry => _entry.original.Equals(_listener));
             }
         }
 
-        public void TriggerEvent(T gameEvent)
+        public void TriggerEvent(T _gameEvent)
         {
-            if (gameEvent != null && m_dictListeners.TryGetValue(gameEvent.GetType(), out List<(Delegate original, Action<T> invoke)> liListeners))
+            if (_gameEvent != null && m_dictListeners.TryGetValue(_gameEvent.GetType(), out List<(Delegate original, Action<T> invoke)> liListeners))
             {
                 foreach ((Delegate _, Action<T> invoke) in liListeners.ToList())
                 {
-                    invoke(gameEvent);
+                    invoke(_gameEvent);
                 }
             }
         }
@@ -99,37 +99,37 @@ namespace LB_Utility.Unity
 
     public static class DebugHelper
     {
-        public static void Log(string message) => Debug.Log(message);
-        public static void Log(string message, LogPrefix prefix) => Debug.Log($"[{prefix}] {message}");
+        public static void Log(string _strMessage) => Debug.Log(_strMessage);
+        public static void Log(string _strMessage, LogPrefix _ePrefix) => Debug.Log($"[{_ePrefix}] {_strMessage}");
     }
 
     public static class DebugWriter
     {
         private static readonly List<string> s_liLines = new List<string>();
 
-        public static void AddDebugLine(string line) => s_liLines.Add(line);
+        public static void AddDebugLine(string _strLine) => s_liLines.Add(_strLine);
 
-        public static void AddDebugList(List<string> lines, string header, string footer) => s_liLines.AddRange(Block(lines, header, footer));
+        public static void AddDebugList(List<string> _liLines, string _strHeader, string _strFooter) => s_liLines.AddRange(Block(_liLines, _strHeader, _strFooter));
 
-        public static void ReplaceByDebugList(string placeholderLine, List<string> lines, string header, string footer)
+        public static void ReplaceByDebugList(string _strPlaceholderLine, List<string> _liLines, string _strHeader, string _strFooter)
         {
-            int iIndex = s_liLines.IndexOf(placeholderLine);
+            int iIndex = s_liLines.IndexOf(_strPlaceholderLine);
             if (iIndex < 0)
             {
-                AddDebugList(lines, header, footer);
+                AddDebugList(_liLines, _strHeader, _strFooter);
                 return;
             }
             s_liLines.RemoveAt(iIndex);
-            s_liLines.InsertRange(iIndex, Block(lines, header, footer));
+            s_liLines.InsertRange(iIndex, Block(_liLines, _strHeader, _strFooter));
         }
 
         public static void ClearDebugLines() => s_liLines.Clear();
 
-        public static void WriteToFile(string folderPath, string fileName, bool append)
+        public static void WriteToFile(string _strFolderPath, string _strFileName, bool _bAppend)
         {
-            Directory.CreateDirectory(folderPath);
-            string strPath = Path.Combine(folderPath, fileName);
-            if (append)
+            Directory.CreateDirectory(_strFolderPath);
+            string strPath = Path.Combine(_strFolderPath, _strFileName);
+            if (_bAppend)
             {
                 File.AppendAllLines(strPath, s_liLines);
             }
@@ -139,15 +139,15 @@ namespace LB_Utility.Unity
             }
         }
 
-        public static void DeleteOldestFilesInPathOfExtensionAboveCount(string folderPath, string searchPattern, int count)
+        public static void DeleteOldestFilesInPathOfExtensionAboveCount(string _strFolderPath, string _strSearchPattern, int _iCount)
         {
-            if (!Directory.Exists(folderPath))
+            if (!Directory.Exists(_strFolderPath))
             {
                 return;
             }
-            List<FileInfo> liFiles = new DirectoryInfo(folderPath).GetFiles(searchPattern)
+            List<FileInfo> liFiles = new DirectoryInfo(_strFolderPath).GetFiles(_strSearchPattern)
                 .OrderBy(_file => _file.LastWriteTimeUtc).ThenBy(_file => _file.Name, StringComparer.Ordinal).ToList();
-            for (int i = 0; i < liFiles.Count - Math.Max(count, 0); i++)
+            for (int i = 0; i < liFiles.Count - Math.Max(_iCount, 0); i++)
             {
                 liFiles[i].Delete();
             }
@@ -173,21 +173,21 @@ namespace LB_Utility.Unity.Extensions
     {
         private const int c_iIgnoreRaycastLayer = 2;
 
-        // Turns the object's colliders off (parking it on the Ignore Raycast layer, its own layer kept in layer) or back on.
-        public static void CustomEnableCollider(this GameObject gameObject, bool enable, ref int layer)
+        // Turns the object's colliders off (parking it on the Ignore Raycast layer, its own layer kept in _iLayer) or back on.
+        public static void CustomEnableCollider(this GameObject _goTarget, bool _bEnable, ref int _iLayer)
         {
-            foreach (Collider collider in gameObject.GetComponents<Collider>())
+            foreach (Collider collider in _goTarget.GetComponents<Collider>())
             {
-                collider.enabled = enable;
+                collider.enabled = _bEnable;
             }
-            if (enable)
+            if (_bEnable)
             {
-                gameObject.layer = layer;
+                _goTarget.layer = _iLayer;
             }
-            else if (gameObject.layer != c_iIgnoreRaycastLayer)
+            else if (_goTarget.layer != c_iIgnoreRaycastLayer)
             {
-                layer = gameObject.layer;
-                gameObject.layer = c_iIgnoreRaycastLayer;
+                _iLayer = _goTarget.layer;
+                _goTarget.layer = c_iIgnoreRaycastLayer;
             }
         }
     }
@@ -214,9 +214,9 @@ namespace LB_Utility.Unity.Clock
         private TimeSpan m_elapsedBase;
         private float m_fStartTime;
 
-        public IngameClock(TimeSpan elapsed)
+        public IngameClock(TimeSpan _elapsed)
         {
-            m_elapsedBase = elapsed;
+            m_elapsedBase = _elapsed;
         }
 
         public bool bRunning { get; private set; }
@@ -253,56 +253,56 @@ namespace LB_Utility.Extensions
 {
     public static class ListExtensions
     {
-        // A random element drawn with random only; iExcludedIndex (-1 = none) is never picked. Index -1 and default when nothing can be picked.
-        public static T GetRandomElementWithSystemSeed<T>(this List<T> list, int iExcludedIndex, out int index, System.Random random)
+        // A random element drawn with _random only; _iExcludedIndex (-1 = none) is never picked. Index -1 and default when nothing can be picked.
+        public static T GetRandomElementWithSystemSeed<T>(this List<T> _list, int _iExcludedIndex, out int _iIndex, System.Random _random)
         {
-            bool bExclude = iExcludedIndex >= 0 && iExcludedIndex < list.Count;
-            int iChoices = list.Count - (bExclude ? 1 : 0);
+            bool bExclude = _iExcludedIndex >= 0 && _iExcludedIndex < _list.Count;
+            int iChoices = _list.Count - (bExclude ? 1 : 0);
             if (iChoices <= 0)
             {
-                index = -1;
+                _iIndex = -1;
                 return default;
             }
-            index = random.Next(iChoices);
-            if (bExclude && index >= iExcludedIndex)
+            _iIndex = _random.Next(iChoices);
+            if (bExclude && _iIndex >= _iExcludedIndex)
             {
-                index++;
+                _iIndex++;
             }
-            return list[index];
+            return _list[_iIndex];
         }
 
-        public static bool bAddIfNotContains<T>(this List<T> list, T item)
+        public static bool bAddIfNotContains<T>(this List<T> _list, T _item)
         {
-            if (list.Contains(item))
+            if (_list.Contains(_item))
             {
                 return false;
             }
-            list.Add(item);
+            _list.Add(_item);
             return true;
         }
 
-        // Fisher-Yates shuffle, repeated count times (callers pass a pass count that may exceed the list's length).
-        public static void ShuffleWithSystemSeed<T>(this List<T> list, int count, System.Random random)
+        // Fisher-Yates shuffle, repeated _iCount times (callers pass a pass count that may exceed the list's length).
+        public static void ShuffleWithSystemSeed<T>(this List<T> _list, int _iCount, System.Random _random)
         {
-            for (int iPass = 0; iPass < count; iPass++)
+            for (int iPass = 0; iPass < _iCount; iPass++)
             {
-                for (int i = list.Count - 1; i > 0; i--)
+                for (int i = _list.Count - 1; i > 0; i--)
                 {
-                    int j = random.Next(i + 1);
-                    (list[i], list[j]) = (list[j], list[i]);
+                    int j = _random.Next(i + 1);
+                    (_list[i], _list[j]) = (_list[j], _list[i]);
                 }
             }
         }
 
-        public static T RemoveRandomWithSystemSeed<T>(this List<T> list, System.Random random)
+        public static T RemoveRandomWithSystemSeed<T>(this List<T> _list, System.Random _random)
         {
-            if (list.Count == 0)
+            if (_list.Count == 0)
             {
                 return default;
             }
-            int iIndex = random.Next(list.Count);
-            T item = list[iIndex];
-            list.RemoveAt(iIndex);
+            int iIndex = _random.Next(_list.Count);
+            T item = _list[iIndex];
+            _list.RemoveAt(iIndex);
             return item;
         }
     }
@@ -312,10 +312,10 @@ namespace LB_Utility.Maths
 {
     public static class MathHelper
     {
-        // Moves a zero-based index by delta, wrapping round within [0, count); -1 when there is nothing to index.
-        public static void ModifyZeroBasedIndex(ref int index, int delta, int count)
+        // Moves a zero-based _iIndex by _iDelta, wrapping round within [0, _iCount); -1 when there is nothing to index.
+        public static void ModifyZeroBasedIndex(ref int _iIndex, int _iDelta, int _iCount)
         {
-            index = count <= 0 ? -1 : ((index + delta) % count + count) % count;
+            _iIndex = _iCount <= 0 ? -1 : ((_iIndex + _iDelta) % _iCount + _iCount) % _iCount;
         }
     }
 }

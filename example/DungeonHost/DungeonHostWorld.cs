@@ -349,11 +349,11 @@ namespace ELLEDEX.DungeonHost
             Set(FloorData, "m_bossOnlyLayout", SceneAsset("Layout_BossOnly", BuildBossOnlyLayoutScene));
             Set(FloorData, "m_arFloorLightingScenes", new[] { new AssetReferenceSceneAsset(strLightingSceneGuid) });
 
-            RoomList("m_entryRoomsList", Room("Entry", calm: true));
-            RoomList("m_exitRoomsList", Room("Exit", calm: true, schoolmate: true));
-            RoomList("m_roomsListA", Room("Cave"), Room("Crypt", goal: true), Room("Grotto"), Room("Hall", evt: true));
-            RoomList("m_roomsListB", Room("Bridge", shop: true), Room("Garden", evt: true), Room("Tower"));
-            RoomList("m_roomsListC", Room("Forge", challenge: true), Room("Library", evt: true), Room("Vault"));
+            RoomList("m_entryRoomsList", Room("Entry", _bCalm: true));
+            RoomList("m_exitRoomsList", Room("Exit", _bCalm: true, _bSchoolmate: true));
+            RoomList("m_roomsListA", Room("Cave"), Room("Crypt", _bGoal: true), Room("Grotto"), Room("Hall", _bEvent: true));
+            RoomList("m_roomsListB", Room("Bridge", _bShop: true), Room("Garden", _bEvent: true), Room("Tower"));
+            RoomList("m_roomsListC", Room("Forge", _bChallenge: true), Room("Library", _bEvent: true), Room("Vault"));
 
             BuildSchoolmates();
         }
@@ -480,13 +480,13 @@ namespace ELLEDEX.DungeonHost
                 dictSlotObjects[slotInfo.strSlot] = Slot(slotInfo.strSlot, slotInfo.eRoomType, slotInfo.eEncounter, slotInfo.x, slotInfo.y);
             }
 
-            foreach (var a in liSlotInfos)
+            foreach (var slotInfo in liSlotInfos)
             {
-                foreach (var b in liSlotInfos.Where(b => (b.x == a.x + 1 && b.y == a.y) || (b.x == a.x && b.y == a.y + 1)))
+                foreach (var neighbourInfo in liSlotInfos.Where(x => (x.x == slotInfo.x + 1 && x.y == slotInfo.y) || (x.x == slotInfo.x && x.y == slotInfo.y + 1)))
                 {
-                    bool bHorizontal = b.x == a.x + 1;
-                    Connect(dictSlotObjects[a.strSlot], bHorizontal ? DungeonRoom.SlotOrientation.East : DungeonRoom.SlotOrientation.South,
-                        dictSlotObjects[b.strSlot], bHorizontal ? DungeonRoom.SlotOrientation.West : DungeonRoom.SlotOrientation.North);
+                    bool bHorizontal = neighbourInfo.x == slotInfo.x + 1;
+                    Connect(dictSlotObjects[slotInfo.strSlot], bHorizontal ? DungeonRoom.SlotOrientation.East : DungeonRoom.SlotOrientation.South,
+                        dictSlotObjects[neighbourInfo.strSlot], bHorizontal ? DungeonRoom.SlotOrientation.West : DungeonRoom.SlotOrientation.North);
                 }
             }
 
@@ -618,22 +618,22 @@ namespace ELLEDEX.DungeonHost
         #region Rooms
 
         // Every room has a generic encounter; entry and exit rooms (calm) hold no fight in it.
-        private DungeonRoomData Room(string _strName, bool goal = false, bool evt = false, bool challenge = false, bool shop = false, bool calm = false, bool schoolmate = false)
+        private DungeonRoomData Room(string _strName, bool _bGoal = false, bool _bEvent = false, bool _bChallenge = false, bool _bShop = false, bool _bCalm = false, bool _bSchoolmate = false)
         {
             DungeonRoomData room = Named(ScriptableObject.CreateInstance<DungeonRoomData>(), "RoomData_" + _strName);
             int iRoomIndex = dictRooms.Count;
             dictRooms[_strName] = room;
 
             Set(room, "m_levelBlockoutScene", SceneAsset($"Room_{_strName}_Blockout", () => BuildBlockoutScene(_strName, iRoomIndex)));
-            Set(room, "m_staticEncounterScene", SceneAsset($"Room_{_strName}_StaticEncounter", () => BuildStaticEncounterScene(schoolmate)));
+            Set(room, "m_staticEncounterScene", SceneAsset($"Room_{_strName}_StaticEncounter", () => BuildStaticEncounterScene(_bSchoolmate)));
             Set(room, "m_environmentAudioScene", SceneAsset($"Room_{_strName}_Audio", () => new GameObject("Ambience").AddComponent<AudioSource>()));
             Set(room, "m_staticEnvironmentScene", SceneAsset($"Room_{_strName}_Environment", () => new GameObject("Environment")));
 
-            EncounterDesign(room, _strName, "Generic", true, calm ? (DungeonRoomSpawnSection.SpawnSectionType?)null : DungeonRoomSpawnSection.SpawnSectionType.GenericEnemySpawn, null);
-            EncounterDesign(room, _strName, "Goal", goal, DungeonRoomSpawnSection.SpawnSectionType.BossEntitySpawn, null);
-            EncounterDesign(room, _strName, "Event", evt, DungeonRoomSpawnSection.SpawnSectionType.RoomEntitySpawn, "Fortuneteller");
-            EncounterDesign(room, _strName, "Challenge", challenge, DungeonRoomSpawnSection.SpawnSectionType.ChallengeEnemySpawn, null);
-            EncounterDesign(room, _strName, "Shop", shop, DungeonRoomSpawnSection.SpawnSectionType.RoomEntitySpawn, "Merchant");
+            EncounterDesign(room, _strName, "Generic", true, _bCalm ? (DungeonRoomSpawnSection.SpawnSectionType?)null : DungeonRoomSpawnSection.SpawnSectionType.GenericEnemySpawn, null);
+            EncounterDesign(room, _strName, "Goal", _bGoal, DungeonRoomSpawnSection.SpawnSectionType.BossEntitySpawn, null);
+            EncounterDesign(room, _strName, "Event", _bEvent, DungeonRoomSpawnSection.SpawnSectionType.RoomEntitySpawn, "Fortuneteller");
+            EncounterDesign(room, _strName, "Challenge", _bChallenge, DungeonRoomSpawnSection.SpawnSectionType.ChallengeEnemySpawn, null);
+            EncounterDesign(room, _strName, "Shop", _bShop, DungeonRoomSpawnSection.SpawnSectionType.RoomEntitySpawn, "Merchant");
             return room;
         }
 

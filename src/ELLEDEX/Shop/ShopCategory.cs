@@ -9,8 +9,6 @@ namespace ELLEDEX.Shop
         [SerializeField]
         private string m_strCategoryName;
 
-        public string strCategoryName => m_strCategoryName;
-
         public ShopCategory()
         {
         }

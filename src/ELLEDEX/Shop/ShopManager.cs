@@ -38,7 +38,7 @@ namespace ELLEDEX.Shop
 
         public void PurchaseItem(GameObject _goShopInstance, ShopItemData _item, ShopCategory _category, Entity _entity)
         {
-            if (_item?.ShopItem == null || _goShopInstance is null || !m_dictShopInstances.TryGetValue(_goShopInstance, out List<ShopItemData> liOfferedItems)
+            if (_item?.ShopItem == null || _goShopInstance == null || !m_dictShopInstances.TryGetValue(_goShopInstance, out List<ShopItemData> liOfferedItems)
                 || !liOfferedItems.Contains(_item))
             {
                 return;
