@@ -926,6 +926,7 @@ namespace UnityEngine
             LB_Utility.Unity.DebugWriter.ClearDebugLines();
             TNRD.Utilities.IconManager.Clear();
             DynamicGI.s_iUpdateEnvironmentCount = 0;
+            Audio.AudioMixerSnapshot.s_transitionTarget = null;
             Time.time = 0f;
             Time.deltaTime = 0f;
         }

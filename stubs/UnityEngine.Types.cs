@@ -341,7 +341,18 @@ namespace UnityEngine
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixerSnapshot : Object { }
+    public class AudioMixerSnapshot : Object
+    {
+        // Unity's mixer is not rebuilt: a transition only records the snapshot the mixer goes to and the time given.
+        public static AudioMixerSnapshot s_transitionTarget { get; internal set; }
+        public static float s_fTransitionTime { get; private set; }
+
+        public void TransitionTo(float timeToReach)
+        {
+            s_transitionTarget = this;
+            s_fTransitionTime = timeToReach;
+        }
+    }
 }
 
 namespace UnityEngine.Video

@@ -179,6 +179,12 @@ namespace ELLEDEX.Tests
             Assert.True(ProgressionSaveData.s_hashRescuedSchoolmates.SetEquals(new[] { liGuids[iIndex] }) && ProgressionSaveData.GetRuneTraySeed() == "RUNES"
                 && ProgressionSaveData.bIsProgressionMilestoneUnlocked(new MilestoneReference("milestone-schoolmate-rescued")));
             Assert.Empty(m_liErrors);
+
+            // A damaged file is kept beside the one that the next save (entering the dungeon) writes.
+            string strFile = Path.Combine(m_world.strPersistentDataPath, "ProgressionData.json");
+            File.WriteAllText(strFile, "{ \"Rescued");
+            Create(m_world.strPersistentDataPath).EnterDungeon("1234");
+            Assert.Equal("{ \"Rescued", File.ReadAllText(strFile + ".damaged"));
         }
 
         // Factions 1-3 hold Ada, Bo and Cyd; with seed 1234 the pick among Ada and Bo is Bo, so rescuing Bo is seen.

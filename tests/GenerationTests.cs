@@ -147,10 +147,13 @@ namespace ELLEDEX.Tests
             manager.SetForcedLayout(m_world.FloorData.BossOnlyLayout);
             DungeonGenerationManager.s_bGenerationTestActive = true;
             DungeonGenerationManager.s_bGeneratingDungeon = true;
+            int iStarted = 0;
+            DungeonGenerationManager.s_dungeonGenerationStarted += () => iStarted++;
             manager.GenerationTestEnterDungeon();
             DungeonHostWorld.StepFrames(3);
 
             Assert.Empty(m_liErrors);
+            Assert.Equal(1, iStarted);
             Assert.False(DungeonGenerationManager.s_bGeneratingDungeon);
             Assert.Equal(m_world.FloorData.BossOnlyLayout.AssetGUID, strChosenLayout);
             Assert.Equal(2, liRooms.Count);
@@ -213,6 +216,9 @@ namespace ELLEDEX.Tests
             Assert.Empty(manager.RuntimeCollection.m_liRuntimeData);
             Assert.Null(DungeonFloorLayout.Instance);
             Assert.Null(m_world.strLatestGenerationDataFile());
+
+            Object.Destroy(manager.gameObject); // no enemy pools were made: the teardown still runs
+            Assert.Single(m_liErrors);
         }
 
         private static void AssertEncounterCounts(int _iGoal, int _iShop, int _iEvent, int _iChallenge)

@@ -246,7 +246,7 @@ namespace ELLEDEX.Tests
             List<DungeonFloorEnteredEvent> liEntered = Listen<DungeonFloorEnteredEvent>();
             bool bInTransition = false;
             s_dungeonGenerationStarted += () => bInTransition = StartCutsceneGameEvent.bCutsceneActive && StatTracker.Instance.bPaused
-                && AudioManager.Instance.CurrentAudioSnapshot == snapshot && !firstFloor.isLoaded
+                && AudioManager.Instance.CurrentAudioSnapshot == snapshot && AudioMixerSnapshot.s_transitionTarget == snapshot && !firstFloor.isLoaded
                 && ProgressionSaveData.bIsProgressionMilestoneUnlocked(new ScriptableObjectDatabaseEntryReference<ProgressionMilestoneBase_SO>("milestone-intro"));
 
             handler.StartTransitionToTutorial();
@@ -258,6 +258,7 @@ namespace ELLEDEX.Tests
             Assert.Equal("FloorCore_Next", Manager.gameObject.scene.name);
             Assert.True(Assert.Single(liEntered).m_bSuccessiveFloor);
             Assert.True(handler == null && !StartCutsceneGameEvent.bCutsceneActive && AudioManager.Instance.CurrentAudioSnapshot == null);
+            Assert.Equal(("Snapshot", 1.5f), (AudioMixerSnapshot.s_transitionTarget.name, AudioMixerSnapshot.s_fTransitionTime));
             Assert.True(DungeonClock.bRunning && StatTracker.Instance.bTracking && !StatTracker.Instance.bPaused);
         }
 

@@ -94,7 +94,8 @@ namespace ELLEDEX.Tests
 
                 new GameObject("Interactable2").AddComponent<Interactable>();
                 new GameObject("Interactable1").AddComponent<Interactable>().transform.SetSiblingIndex(0);
-                new GameObject("SeedInitializer").AddComponent<DungeonRoomSeedInitializer>();
+                // Its encounter list, set by hand, holds an emptied entry.
+                Set(new GameObject("SeedInitializer").AddComponent<DungeonRoomSeedInitializer>(), "m_arEncounter", new[] { null, encounter });
             });
             Set(_world.dictRooms["Entry"].liGenericEncounterDesignScenes[0], "m_encounterDesignScene", new AssetReferenceSceneAsset(c_strScene));
         }
@@ -201,6 +202,10 @@ namespace ELLEDEX.Tests
             Assert.All(Sections(SType.SecretRewardSpawn), x => Assert.Single(x.liSelectedEntities));
             Assert.Empty(Sections(SType.GameplayPropSpawn).SelectMany(x => x.liSelectedEntities));
             Assert.Equal("Retrieving datasheet pool for HubSpawnSectionType GameplayPropSpawn failed.", m_liErrors.Single().Split('\n')[0]);
+
+            // The top of a counted range is drawn too: seed 777 draws 2 of the example floor's 1..2 barrels.
+            Create(m_world.strPersistentDataPath).EnterDungeon("777");
+            Assert.Equal(2, Sections(SType.GameplayPropSpawn).SelectMany(x => x.liSelectedEntities).Count());
         }
 
         // Jobs 4 and 6: spawn once (enemies not at all with s_bDontSpawnEnemies), hubs on demand; defeat to complete.

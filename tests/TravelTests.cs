@@ -7,6 +7,7 @@ using ELLEDEX.DungeonSystem.DungeonGeneration;
 using ELLEDEX.Entities;
 using ELLEDEX.Entities.PossessionSystem;
 using ELLEDEX.GameConstants;
+using ELLEDEX.LoadingScreenSystem;
 using ELLEDEX.SceneManagement;
 using ELLEDEX.World;
 using LB_Utility.Unity.EventManager;
@@ -57,11 +58,13 @@ namespace ELLEDEX.Tests
             List<DungeonRoomChangedEvent> liEvents = ListenToRoomChanges();
             DungeonRoom entry = Room("Slot_Entry"), exit = Room("Slot_Exit");
 
-            exit.TeleportPlayerToRoom();
+            // Asked for when another teleport finishes, as chained transitions do.
+            EntityPossessionManager.Instance.TeleportPlayers(null, TransitionType.BLACK, true, null, null, exit.TeleportPlayerToRoom, false);
             DungeonHostWorld.StepFrames(3);
 
             Assert.Equal(exit.SpawnDataTeleport.tPlayer1Spawn.position, m_world.Player.transform.position);
             AssertRoomChanged(entry, exit, liEvents);
+            Assert.Single(liEvents);
             Assert.Empty(m_liErrors);
         }
 
@@ -150,6 +153,23 @@ namespace ELLEDEX.Tests
         #endregion
 
         #region Rules
+
+        // No encounter or props scenes at generation: no scene-dependant object registers until a design loads later.
+        [Fact]
+        public void AFloorGeneratedWithoutSceneDependantObjectsStillTravelsRegistersLaterSectionsAndEnds()
+        {
+            DungeonGenerationManager.s_bDontLoadEncounterScene = DungeonGenerationManager.s_bDontLoadRoomProps = true;
+            m_world.EnterDungeon("1234");
+            DungeonGenerationManager.s_bDontLoadEncounterScene = false;
+            m_world.PlayerEnters(Room("Slot_Entry").PortalEast);
+            Assert.Same(Room("Slot_A1"), Manager.CurrentRoomRuntimeData.m_dungeonRoom);
+
+            Manager.LoadNextEncounterScene();
+            Assert.NotEmpty(EnterCurrentEncounter());
+
+            Object.Destroy(Manager.gameObject);
+            Assert.Empty(m_liErrors);
+        }
 
         // The Exit room holds the lost schoolmate (undiscovered); its audio scene adds four discovered markers, one of a
         // type the map marker constants do not know (priority 1000).

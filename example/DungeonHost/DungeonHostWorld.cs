@@ -166,7 +166,7 @@ namespace ELLEDEX.DungeonHost
                 Manager<DungeonDifficultyHandler>();
                 Manager<LineOfSightManager>();
                 Manager<AbilityAreaManager>();
-                Manager<AudioManager>();
+                Set(Manager<AudioManager>(), "m_defaultAudioSnapshot", Named(new UnityEngine.Audio.AudioMixerSnapshot(), "Snapshot"));
 
                 var goPlayer = new GameObject("Player");
                 Player = goPlayer.AddComponent<Entity>();

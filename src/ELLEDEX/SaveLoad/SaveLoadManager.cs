@@ -116,6 +116,8 @@ namespace ELLEDEX.SaveLoad
             catch (JsonException e)
             {
                 Debug.LogException(e);
+                // The next save would overwrite the damaged file: its progress is kept beside it.
+                File.Copy(strProgressionFilePath, strProgressionFilePath + ".damaged", true);
             }
 
             ProgressionSaveData.s_hashUnlockedMilestones = LoadProgressionDataWithKey(c_strUnlockedMilestonesKey, new HashSet<string>());

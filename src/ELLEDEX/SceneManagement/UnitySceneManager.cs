@@ -18,6 +18,7 @@ namespace ELLEDEX.SceneManagement
         public static AssetReleaseMode eAssetReleaseMode { get; set; }
 
         private static readonly Dictionary<string, SceneInstance> s_dictLoadedScenes = new Dictionary<string, SceneInstance>();
+        private static readonly Dictionary<string, AsyncOperationHandle<SceneInstance>> s_dictLoadingScenes = new Dictionary<string, AsyncOperationHandle<SceneInstance>>();
         private static readonly List<Scene> s_liPersistentScenes = new List<Scene>();
 
         public static void LoadScene(AssetReferenceSceneAsset _scene, SceneOperationFinishedEvent _onFinished = null)
@@ -35,10 +36,20 @@ namespace ELLEDEX.SceneManagement
                 return;
             }
 
+            // A load still in progress for the same scene finishes this call as well.
+            if (s_dictLoadingScenes.TryGetValue(_scene.AssetGUID, out AsyncOperationHandle<SceneInstance> loadingHandle))
+            {
+                loadingHandle.Completed += _ => _onFinished?.Invoke();
+                return;
+            }
+
             string strGuid = _scene.AssetGUID;
             AsyncOperationHandle<SceneInstance> handle = Addressables.LoadSceneAsync(_scene.RuntimeKey, LoadSceneMode.Additive);
+            s_dictLoadingScenes[strGuid] = handle;
             handle.Completed += _handle =>
             {
+                s_dictLoadingScenes.Remove(strGuid);
+
                 if (_handle.Status == AsyncOperationStatus.Succeeded)
                 {
                     s_dictLoadedScenes[strGuid] = _handle.Result;
@@ -140,6 +151,7 @@ namespace ELLEDEX.SceneManagement
             if (Instance == this)
             {
                 s_dictLoadedScenes.Clear();
+                s_dictLoadingScenes.Clear();
                 s_liPersistentScenes.Clear();
             }
 

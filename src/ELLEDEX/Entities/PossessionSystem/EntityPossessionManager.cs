@@ -113,11 +113,13 @@ namespace ELLEDEX.Entities.PossessionSystem
             }
 
             m_queueTeleportRequests.Dequeue();
+            bool bNextRequestWaiting = m_queueTeleportRequests.Count > 0;
             MovePlayers(request.m_teleportData ?? m_teleportTargetData);
             LoadingScreen.RequestFadeOut(request.m_eTransitionType);
             request.m_onFinished?.Invoke();
 
-            if (m_queueTeleportRequests.Count > 0)
+            // A request queued by the finished callback itself was begun by TeleportPlayers.
+            if (bNextRequestWaiting)
             {
                 BeginTeleport(m_queueTeleportRequests.Peek());
             }

@@ -92,6 +92,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
         {
             for (int i = 0; i < m_arEncounter.Length; i++)
             {
+                if (m_arEncounter[i] == null) continue;
                 m_arEncounter[i].DisableInitialization();
             }
         }

@@ -152,6 +152,8 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
         public void IUnregisterLineOfSightObject()
         {
+            MonoBehaviourSingleton<LineOfSightManager>.OnInstanceCreated -= IRegisterLineOfSightObject;
+
             if (MonoBehaviourSingleton<LineOfSightManager>.Instance != null)
             {
                 MonoBehaviourSingleton<LineOfSightManager>.Instance.UnregisterLineOfSightObject(this);

@@ -274,6 +274,8 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 				GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeAVarietyEnemies);
 				GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeBVarietyEnemies);
 				GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeCVarietyEnemies);
+				GetDataSheetsOfPool(liRuntimeDataSheetPool, m_challengeVarietyEnemies);
+				GetDataSheetsOfPool(liRuntimeDataSheetPool, m_varietyBossEnemies);
 			}
 
 			if (_bUseChampionPools)
@@ -281,6 +283,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 				GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeAChampionEnemies);
 				GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeBChampionEnemies);
 				GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeCChampionEnemies);
+				GetDataSheetsOfPool(liRuntimeDataSheetPool, m_challengeChampionEnemies);
 			}
 
 
@@ -289,11 +292,8 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 			GetDataSheetsOfPool(liRuntimeDataSheetPool, m_roomTypeCBaseEnemies);
 
 			GetDataSheetsOfPool(liRuntimeDataSheetPool, m_challengeBaseEnemies);
-			GetDataSheetsOfPool(liRuntimeDataSheetPool, m_challengeVarietyEnemies);
-			GetDataSheetsOfPool(liRuntimeDataSheetPool, m_challengeChampionEnemies);
 
 			GetDataSheetsOfPool(liRuntimeDataSheetPool, m_bossEnemies);
-			GetDataSheetsOfPool(liRuntimeDataSheetPool, m_varietyBossEnemies);
 
 			return liRuntimeDataSheetPool;
 		}

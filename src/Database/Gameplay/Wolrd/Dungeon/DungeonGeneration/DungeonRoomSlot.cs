@@ -171,7 +171,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
             if (DungeonRoom == null)
                 return;
 
-            if (m_bFloorMapToggled == true)
+            if (m_bFloorMapToggled == true || !_bLowerRoomOpacity)
             {
                 m_visitedMeshRenderer.material.color = m_visitedRegularColor;
             }
@@ -238,7 +238,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
                 UpdateRoomOpacity(true, true);
 
-                if (m_liContentData.Count == 0 || DungeonRoom.bVisited == false)
+                if (m_roomcontent.iContentCount == 0 || DungeonRoom.bVisited == false)
                     return;
 
                 m_liGridToSpriteRenderer[0].Item1.SetActive(true);
@@ -306,7 +306,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
             m_strEditorInfo = c_strPendingDuplication;
             var encounterTypes = GetEncounterTypes();
-            m_eForcedEncounterType = encounterTypes[0].Value;
+            if (encounterTypes.Count > 0) m_eForcedEncounterType = encounterTypes[0].Value;
             OnForcedEncounterTypeChanged();
 
             EditorOnRoomDataChanged?.Invoke();

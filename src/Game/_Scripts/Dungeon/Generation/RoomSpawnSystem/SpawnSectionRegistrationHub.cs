@@ -115,7 +115,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
                     iMaxDataSheetSpawnCount = dataSheetPoolEntry.iMinAmount;
                 }
 
-                iDataSheetSpawnCount = m_seedData.RandomInstance.Next(dataSheetPoolEntry.iMinAmount, iMaxDataSheetSpawnCount);
+                iDataSheetSpawnCount = m_seedData.RandomInstance.Next(dataSheetPoolEntry.iMinAmount, iMaxDataSheetSpawnCount + 1);
 
                 m_liDataSheetAmountPairs.Add((dataSheetPoolEntry.EntityDataSheet, iDataSheetSpawnCount));
 

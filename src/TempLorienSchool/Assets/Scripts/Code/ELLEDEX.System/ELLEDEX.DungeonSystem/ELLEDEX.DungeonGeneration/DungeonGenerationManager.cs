@@ -131,10 +131,10 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
 			private void ClearEnemyPools()
 			{
-				s_liRoomTypeAEnemiesPool.Clear();
-				s_liRoomTypeBEnemiesPool.Clear();
-				s_liRoomTypeCEnemiesPool.Clear();
-				s_liChallengeEnemiesPool.Clear();
+				s_liRoomTypeAEnemiesPool?.Clear();
+				s_liRoomTypeBEnemiesPool?.Clear();
+				s_liRoomTypeCEnemiesPool?.Clear();
+				s_liChallengeEnemiesPool?.Clear();
 			}
 
 			public static event Action s_dungeonGenerationStarted;
@@ -228,7 +228,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 		private int m_iSceneLoadingCounter = 0;
 
 		[DebugWatch]
-		private Dictionary<string, List<ISceneDependantBehaviour>> m_dictSceneDependantBehaviours;
+		private Dictionary<string, List<ISceneDependantBehaviour>> m_dictSceneDependantBehaviours = new Dictionary<string, List<ISceneDependantBehaviour>>();
 		
 		public static DungeonRunSaveData s_dungeonRunSaveData;
 
@@ -397,8 +397,6 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 		public void GenerationTestEnterDungeon()
 		{
 			ResetVariables();
-
-			s_dungeonGenerationStarted?.Invoke();
 			
 			DebugHelper.Log("Player entered Dungeon Floor " + m_floorData.name + ".", LogPrefix.Dungeon);
 
@@ -982,7 +980,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 			if (_eRoomType.Length == 1)
 			{
 				liRoomDatas = GetRoomsByRoomType(_eRoomType[0]);
-				liRoomDatas[0].eRuntimeRoomType = _eRoomType[0];
+				liRoomDatas.ForEach(x => x.eRuntimeRoomType = _eRoomType[0]);
 			}
 			else
 			{
@@ -1288,7 +1286,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
         
         private void OnStaticEncounterLoaded()
         {
-	        if (m_floorData.bPauseAfterAudioScenesLoaded)
+	        if (m_floorData.bPauseAfterStaticEncounterLoaded)
 	        {
 		        Debug.Break();
 	        }
@@ -1300,7 +1298,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
         
         private void OnAudioLoaded()
         {
-	        if (m_floorData.bPauseAfterStaticEncounterLoaded)
+	        if (m_floorData.bPauseAfterAudioScenesLoaded)
 	        {
 		        Debug.Break();
 	        }
@@ -1729,14 +1727,10 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 				return;
 			}
 			
-			string strGuid = strGetEnvironmentAssetGUID(CurrentRoomRuntimeData);
-			
-			if (!m_dictSceneDependantBehaviours.ContainsKey(strGuid))
+			foreach (List<ISceneDependantBehaviour> liSceneDependants in m_dictSceneDependantBehaviours.Values)
 			{
-				return;
+				liSceneDependants.Remove(_iSceneDependantBehaviour);
 			}
-			
-			m_dictSceneDependantBehaviours[strGuid].Remove(_iSceneDependantBehaviour);
 		}
 
         
