@@ -1699,11 +1699,6 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 				return;
 			}
 			
-			if (m_dictSceneDependantBehaviours == null)
-			{
-				m_dictSceneDependantBehaviours = new Dictionary<string, List<ISceneDependantBehaviour>>();
-			}
-			
 			AddSceneDependency(strGetEnvironmentAssetGUID(m_runtimeCollection.m_liRuntimeData[m_iSceneLoadingCounter]), _iSceneDependantBehaviour);
 
 
