@@ -927,6 +927,7 @@ namespace UnityEngine
             TNRD.Utilities.IconManager.Clear();
             DynamicGI.s_iUpdateEnvironmentCount = 0;
             Audio.AudioMixerSnapshot.s_transitionTarget = null;
+            Audio.AudioMixerSnapshot.s_fTransitionTime = 0f;
             Time.time = 0f;
             Time.deltaTime = 0f;
         }

@@ -345,7 +345,7 @@ namespace UnityEngine.Audio
     {
         // Unity's mixer is not rebuilt: a transition only records the snapshot the mixer goes to and the time given.
         public static AudioMixerSnapshot s_transitionTarget { get; internal set; }
-        public static float s_fTransitionTime { get; private set; }
+        public static float s_fTransitionTime { get; internal set; }
 
         public void TransitionTo(float timeToReach)
         {
