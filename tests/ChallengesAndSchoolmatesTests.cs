@@ -267,7 +267,7 @@ namespace ELLEDEX.Tests
 
         private static BoolVariable_SO FinalSchoolmateActive => (BoolVariable_SO)Get(Manager, "m_finalSchoolmateActive");
 
-        private RoomContent ExitRoomContent => (RoomContent)Get(m_world.dictSlots["Slot_Exit"], "m_roomcontent");
+        private RoomContent ExitRoomContent => (RoomContent)Get(m_world.dictSlots["Slot_Exit"], "m_roomContent");
 
         private void EnterCompletedFloor()
         {

@@ -131,18 +131,18 @@ namespace ELLEDEX.DungeonSystem
             _stringBuilder.Append("\n");
         }
         
-        static List<string> m_liEncounterSpawns = new List<string>();
-        public static List<string> liSpawnSectionOrder = new List<string>();
+        static List<string> s_liEncounterSpawns = new List<string>();
+        public static List<string> s_liSpawnSectionOrder = new List<string>();
         public static void WriteEncounterData(DungeonRoom _dungeonRoom, DungeonRoomSpawnSection _spawnSection, List<SpawnSectionSpawnData> _liSpawnSectionData)
         {
             DebugWriter.AddDebugLine("\n SPAWN SECTION: " + _spawnSection.name + " of ROOM: " + _dungeonRoom.strDungeonRoomName);
-            m_liEncounterSpawns.Add("\n SPAWN SECTION: " + _spawnSection.name + " of ROOM: " + _dungeonRoom.strDungeonRoomName);
+            s_liEncounterSpawns.Add("\n SPAWN SECTION: " + _spawnSection.name + " of ROOM: " + _dungeonRoom.strDungeonRoomName);
             for(int i = 0; i < _liSpawnSectionData.Count; i++){
                 DebugWriter.AddDebugLine(string.Format("Selected entity of index {0} is {1}", i, _liSpawnSectionData[i].m_dataSheet.strDebugName));
-                m_liEncounterSpawns.Add(string.Format("Selected entity of index {0} is {1}", i, _liSpawnSectionData[i].m_dataSheet.strDebugName));
+                s_liEncounterSpawns.Add(string.Format("Selected entity of index {0} is {1}", i, _liSpawnSectionData[i].m_dataSheet.strDebugName));
             }
             DebugWriter.AddDebugLine("\n");
-            m_liEncounterSpawns.Add("\n");
+            s_liEncounterSpawns.Add("\n");
         }
 
         public static void LogEncounterData()
@@ -150,8 +150,8 @@ namespace ELLEDEX.DungeonSystem
             var saveFolder = Application.persistentDataPath + $"/GenerationData/EncounterData/";
 
             Directory.CreateDirectory(saveFolder);
-            File.WriteAllLines(saveFolder + $"EncounterData.txt", m_liEncounterSpawns);
-            m_liEncounterSpawns.Clear();
+            File.WriteAllLines(saveFolder + $"EncounterData.txt", s_liEncounterSpawns);
+            s_liEncounterSpawns.Clear();
         }
 
         public static void LogSpawnSectionOrder()
@@ -159,8 +159,8 @@ namespace ELLEDEX.DungeonSystem
             var saveFolder = Application.persistentDataPath + $"/GenerationData/SpawnSectionOrder/";
             
             Directory.CreateDirectory(saveFolder);
-            File.WriteAllLines(saveFolder + $"SpawnSectionOrder.txt", liSpawnSectionOrder);
-            liSpawnSectionOrder.Clear();
+            File.WriteAllLines(saveFolder + $"SpawnSectionOrder.txt", s_liSpawnSectionOrder);
+            s_liSpawnSectionOrder.Clear();
         }
     }
 }

@@ -35,7 +35,7 @@ namespace ELLEDEX.World
 
         public abstract void SetVisited(bool _bVisited);
 
-        protected abstract void SetRoomVisiblityState(bool _bEnable);
+        protected abstract void SetRoomVisibilityState(bool _bEnable);
 
         protected abstract void UpdateHighlightAnimationState();
 

@@ -78,7 +78,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
             RegisterTask(SelectedCombatChallenge, m_floorData.CombatChallenges.DropTable, true);
         }
 
-        public void SetExplorationChallenge(TaskBase_SO _newCombatChallenge)
+        public void SetExplorationChallenge(TaskBase_SO _newExplorationChallenge)
         {
             if (SelectedExplorationChallenge != null)
             {
@@ -86,7 +86,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
                 ChallengeRemoved?.Invoke(SelectedExplorationChallenge);
             }
 
-            SelectedExplorationChallenge = UnityEngine.Object.Instantiate(_newCombatChallenge);
+            SelectedExplorationChallenge = UnityEngine.Object.Instantiate(_newExplorationChallenge);
             RegisterTask(SelectedExplorationChallenge, m_floorData.ExplorationChallenges.DropTable, true);
         }
         

@@ -298,7 +298,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 		#region Event Listener
 			// Listen to OnEnterDungeon Game Event
 			[RuntimeInitializeOnLoadMethod]
-			private static void AddDungeonEntraceEventListener()
+			private static void AddDungeonEntranceEventListener()
 			{
 				EnterDungeonGameEvent.s_enterDungeonEvent += OnEnterDungeonInvoked;
 			}
@@ -551,11 +551,11 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
 		private void SaveFloorCompletion(string _strFloorGuid)
 		{
-			List<string> loadedProgessionFloors
+			List<string> loadedProgressionFloors
 				= SaveLoadManager.Instance.LoadProgressionDataWithKey <
 					List<string >>("CompletedDungeonFloors", new List<string >());
-			loadedProgessionFloors.bAddIfNotContains(_strFloorGuid);
-			SaveLoadManager.Instance.SaveProgressionData<List<string>>("CompletedDungeonFloors", loadedProgessionFloors);
+			loadedProgressionFloors.bAddIfNotContains(_strFloorGuid);
+			SaveLoadManager.Instance.SaveProgressionData<List<string>>("CompletedDungeonFloors", loadedProgressionFloors);
 		}
 
 		private void GetSeeds()
@@ -770,7 +770,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 			}
 		}
 
-		public void RegisterLostschoolMateSpawner(LostSchoolmateDungeonSpawner _lostSchoolmateSpawner)
+		public void RegisterLostSchoolmateSpawner(LostSchoolmateDungeonSpawner _lostSchoolmateSpawner)
 		{
 			_lostSchoolmateSpawner.SetLostSchoolmateGUID(m_runtimeCollection.strLostSchoolmateGUID);
 		}
@@ -1172,19 +1172,19 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
 		private List<DungeonRoomData> liGetRoomsWithAvailableSlots(EncounterTypeSlotRoomData _data)
 		{
-			List<DungeonRoomData> liTemp = new List<DungeonRoomData>();
+			List<DungeonRoomData> liRoomsWithAvailableSlots = new List<DungeonRoomData>();
 			
 			for (int i = 0; i < _data.m_liRoomDataList.Count; i++)
 			{
-				var slot = m_liSpecialSlots.Where(x => x.eRoomType == _data.m_liRoomDataList[i].eRuntimeRoomType).ToList();
+				var liSlots = m_liSpecialSlots.Where(x => x.eRoomType == _data.m_liRoomDataList[i].eRuntimeRoomType).ToList();
 				
-				if(slot.Count > 0)
+				if(liSlots.Count > 0)
 				{
-					liTemp.Add(_data.m_liRoomDataList[i]);
+					liRoomsWithAvailableSlots.Add(_data.m_liRoomDataList[i]);
 				}
 			}
 
-			return liTemp;
+			return liRoomsWithAvailableSlots;
 		}
 
 		private void RemoveRoomsInAllDatas(List<EncounterTypeSlotRoomData> _liAllAssignableRooms, DungeonRoomData _room)
@@ -1610,11 +1610,11 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 			}
 		}
 		
-		public void SetExplorationChallenge(TaskBase_SO _combatTask)
+		public void SetExplorationChallenge(TaskBase_SO _explorationTask)
 		{
 			if (m_layoutCache.bGenerateChallenges && !s_bAllModifiersActive)
 			{
-				m_floorChallengeSelector.SetExplorationChallenge(_combatTask);
+				m_floorChallengeSelector.SetExplorationChallenge(_explorationTask);
 			}
 		}
 
@@ -1752,7 +1752,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 		{
 			
 			DungeonRoomRuntimeData runtimeData = m_runtimeCollection.m_liRuntimeData[m_iSceneLoadingCounter];
-			DungeonGenerationDebugWriter.liSpawnSectionOrder.Add(_spawnSection.name + " of room " + runtimeData.m_dungeonRoom.strDungeonRoomName);
+			DungeonGenerationDebugWriter.s_liSpawnSectionOrder.Add(_spawnSection.name + " of room " + runtimeData.m_dungeonRoom.strDungeonRoomName);
 			runtimeData.m_liSpawnSections.Add(_spawnSection);
 
 			if (_spawnSection.bIsSpawnSectionHandledPerRoom)
@@ -1971,21 +1971,21 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
 		public void FinishDungeonFloor(bool _bContinueOrFinishRun = true, bool _bPlayTeleportationFx = false)
 		{
-			bool _bDungeonHasNextLevel = m_nextDungeonFloorScene != null && 
+			bool bDungeonHasNextLevel = m_nextDungeonFloorScene != null && 
 			                             m_nextDungeonFloorScene.RuntimeKeyIsValid();
 			
-			OnDungeonFloorFinished?.Invoke(_bDungeonHasNextLevel);
+			OnDungeonFloorFinished?.Invoke(bDungeonHasNextLevel);
 			SaveFloorCompletion(m_floorData.strGuid);
 
 			if (_bContinueOrFinishRun)
 			{
-				ContinueOrFinishRunAfterFloorCompletion(_bDungeonHasNextLevel, _bPlayTeleportationFx);
+				ContinueOrFinishRunAfterFloorCompletion(bDungeonHasNextLevel, _bPlayTeleportationFx);
 			}
 		}
 
-		public void ContinueOrFinishRunAfterFloorCompletion(bool bHasNextFloor, bool _bPlayTeleportationFx = false)
+		public void ContinueOrFinishRunAfterFloorCompletion(bool _bHasNextFloor, bool _bPlayTeleportationFx = false)
 		{
-			if (bHasNextFloor)
+			if (_bHasNextFloor)
 			{
 				PauseDungeonTracking();
             

@@ -41,7 +41,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
             //Sorting the objects by sibling order as a sort of logic for determining when a spawner will call which seed.
             //Having it alphabetically would create errors when editing, which could lead to seed changes that would be hard to debug.
             //The only thing one has to do when editing and adding more spawners is to move them above always. 
-            fetchingToInit.Sort((go1, go2) => go1.transform.GetSiblingIndex().CompareTo(go2.transform.GetSiblingIndex()));
+            fetchingToInit.Sort((x, y) => x.transform.GetSiblingIndex().CompareTo(y.transform.GetSiblingIndex()));
             _array = fetchingToInit.ToArray();
         }
 

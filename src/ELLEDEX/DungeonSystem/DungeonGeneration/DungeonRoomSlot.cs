@@ -43,7 +43,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
         [DebugWatch]
         private List<RoomContent> m_liContentData = new List<RoomContent>();
-        private RoomContent m_roomcontent = new RoomContent();
+        private RoomContent m_roomContent = new RoomContent();
         [HideInInspector] public bool m_bRequiresForcedRoomData;
 
         bool bForceRoomDataValid()
@@ -126,7 +126,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
             UpdateMinimap();
             UpdateHighlightAnimationState();
         }
-        protected override void SetRoomVisiblityState(bool _bEnable)
+        protected override void SetRoomVisibilityState(bool _bEnable)
         {
             if (_bEnable)
             {
@@ -204,7 +204,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
             if (DungeonRoom != _dungeonRoom)
                 return;
 
-            m_roomcontent = _roomContent;
+            m_roomContent = _roomContent;
             UpdateMinimap();
         }
         
@@ -221,7 +221,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
             }
 
             if (!m_goRoomMinimap.activeInHierarchy)
-                SetRoomVisiblityState(true);
+                SetRoomVisibilityState(true);
 
             if (DungeonRoom != null)
             {
@@ -238,7 +238,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
                 UpdateRoomOpacity(true, true);
 
-                if (m_roomcontent.iContentCount == 0 || DungeonRoom.bVisited == false)
+                if (m_roomContent.iContentCount == 0 || DungeonRoom.bVisited == false)
                     return;
 
                 m_liGridToSpriteRenderer[0].Item1.SetActive(true);
@@ -246,7 +246,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
             }
 
             UpdateRoomOpacity(false, true);
-            if (m_roomcontent.iContentCount == 0)
+            if (m_roomContent.iContentCount == 0)
                 return;
        
             UpdateMiniMapRoomContent();
@@ -254,25 +254,25 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
         protected override void UpdateMiniMapRoomContent()
         {   
-            int iLayoutIndex = m_roomcontent.iContentCount == 1 ? 0 :
-                                m_roomcontent.iContentCount == 2 ? 1 : 2;   
+            int iLayoutIndex = m_roomContent.iContentCount == 1 ? 0 :
+                                m_roomContent.iContentCount == 2 ? 1 : 2;   
 
             for (int i = 0; i < m_liGridToSpriteRenderer[iLayoutIndex].Item2.Count; i++)
                 m_liGridToSpriteRenderer[iLayoutIndex].Item2[i].sprite = null;
 
             m_liGridToSpriteRenderer[iLayoutIndex].Item1.SetActive(true);
             int iIterator = 0;
-            var orderedContent = m_roomcontent.m_dictDiscoveredContent.OrderBy(entry => iGetPriority(entry.Key));
-            if (m_roomcontent.m_dictUndiscoveredContent.Count > 0)
+            var orderedContent = m_roomContent.m_dictDiscoveredContent.OrderBy(entry => iGetPriority(entry.Key));
+            if (m_roomContent.m_dictUndiscoveredContent.Count > 0)
             {
                 m_liGridToSpriteRenderer[iLayoutIndex].Item2[iIterator].sprite = m_undiscoveredSprite;
                 iIterator++;
             }
-            foreach (var dictonaryEntry in orderedContent)
+            foreach (var dictionaryEntry in orderedContent)
             {
                 if (iIterator == 4) return;
 
-                m_liGridToSpriteRenderer[iLayoutIndex].Item2[iIterator].sprite = GetMapMarkerIcon(dictonaryEntry.Key);
+                m_liGridToSpriteRenderer[iLayoutIndex].Item2[iIterator].sprite = GetMapMarkerIcon(dictionaryEntry.Key);
                 iIterator++;
             }
                 

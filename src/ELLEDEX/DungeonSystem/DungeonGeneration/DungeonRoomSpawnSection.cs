@@ -578,9 +578,9 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
             RemoveBlockedBosses(ref liAvailableBosses);
 
-            SelectEntitiesToSpawn(liAvailableBosses, () => GetSpawnableBosses(), (EntityDataSheet) =>
+            SelectEntitiesToSpawn(liAvailableBosses, () => GetSpawnableBosses(), (_dataSheet) =>
             {
-                AddBlockedBoss(EntityDataSheet);
+                AddBlockedBoss(_dataSheet);
             });
         }
 

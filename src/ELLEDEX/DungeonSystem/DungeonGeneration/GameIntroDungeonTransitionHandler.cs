@@ -71,13 +71,13 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
                     return;
                 }
 
-                GameObject _goVideoPlayer = _handle.Result;
+                GameObject goVideoPlayer = _handle.Result;
 
-                VideoPlayer player = _goVideoPlayer.GetComponent<VideoPlayer>();
+                VideoPlayer player = goVideoPlayer.GetComponent<VideoPlayer>();
                 player.controlledAudioTrackCount = 1;
                 player.targetCamera = Camera.main;
 
-                AudioSource audioSource = _goVideoPlayer.GetComponent<AudioSource>();
+                AudioSource audioSource = goVideoPlayer.GetComponent<AudioSource>();
                 player.audioOutputMode = VideoAudioOutputMode.AudioSource;
                 player.EnableAudioTrack(0, true);
                 player.SetTargetAudioSource(0, audioSource);

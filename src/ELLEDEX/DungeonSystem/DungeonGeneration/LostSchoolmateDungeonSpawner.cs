@@ -43,7 +43,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
         private void Start()
         {
-            DungeonGenerationManager.Instance.RegisterLostschoolMateSpawner(this);
+            DungeonGenerationManager.Instance.RegisterLostSchoolmateSpawner(this);
 
             MapMarkerConstants.s_MapMarkerObjectInitialized?.Invoke(this, false);
 
@@ -64,13 +64,13 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
             DungeonGenerationManager.Instance.InvokeLostSchoolmateRescuedEvent();
         }
 
-        internal void SetLostSchoolmateGUID(string _strLostStudentGUID)
+        internal void SetLostSchoolmateGUID(string _strLostSchoolmateGUID)
         {
             LostSchoolmate_SO lostSchoolmate = null;
 
-            if (string.IsNullOrEmpty(_strLostStudentGUID) == false)
+            if (string.IsNullOrEmpty(_strLostSchoolmateGUID) == false)
             {
-                m_handle = Addressables.LoadAssetAsync<LostSchoolmate_SO>(_strLostStudentGUID);
+                m_handle = Addressables.LoadAssetAsync<LostSchoolmate_SO>(_strLostSchoolmateGUID);
                 m_handle.WaitForCompletion();
 
                 lostSchoolmate = m_handle.Result;
