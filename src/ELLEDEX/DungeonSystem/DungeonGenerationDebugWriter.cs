@@ -41,12 +41,12 @@ namespace ELLEDEX.DungeonSystem
 
         private static string strGetUnlockedAbilities()
         {
-            return string.Join(", ", Entities.PossessionSystem.PlayerEntityController.GetUnlockedAbilities().Select(x => (x as ScriptableObject)?.name));
+            return string.Join(", ", Entities.PossessionSystem.PlayerEntityController.GetUnlockedAbilities().Select(x => x?.name));
         }
         
         private static string strGetBlockedArtifacts()
         {
-            return string.Join(", ", ArtifactSpawner.s_liSpawnedArtifacts.Select(x => (x as ScriptableObject)?.name));
+            return string.Join(", ", ArtifactSpawner.s_liSpawnedArtifacts.Select(x => x?.name));
         }
         
         private static string strGetActiveModifier()
@@ -78,7 +78,7 @@ namespace ELLEDEX.DungeonSystem
             var result = new List<string>();
             foreach (var artifact in ArtifactSpawner.s_liSpawnedArtifacts)
             {
-                result.Add((artifact as ScriptableObject)?.name);
+                result.Add(artifact?.name);
             }
             return result;
         }
@@ -147,19 +147,19 @@ namespace ELLEDEX.DungeonSystem
 
         public static void LogEncounterData()
         {
-            var saveFolder = Application.persistentDataPath + $"/GenerationData/EncounterData/";
+            var saveFolder = Application.persistentDataPath + "/GenerationData/EncounterData/";
 
             Directory.CreateDirectory(saveFolder);
-            File.WriteAllLines(saveFolder + $"EncounterData.txt", s_liEncounterSpawns);
+            File.WriteAllLines(saveFolder + "EncounterData.txt", s_liEncounterSpawns);
             s_liEncounterSpawns.Clear();
         }
 
         public static void LogSpawnSectionOrder()
         {
-            var saveFolder = Application.persistentDataPath + $"/GenerationData/SpawnSectionOrder/";
+            var saveFolder = Application.persistentDataPath + "/GenerationData/SpawnSectionOrder/";
             
             Directory.CreateDirectory(saveFolder);
-            File.WriteAllLines(saveFolder + $"SpawnSectionOrder.txt", s_liSpawnSectionOrder);
+            File.WriteAllLines(saveFolder + "SpawnSectionOrder.txt", s_liSpawnSectionOrder);
             s_liSpawnSectionOrder.Clear();
         }
     }

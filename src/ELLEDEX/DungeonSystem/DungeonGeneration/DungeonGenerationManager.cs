@@ -710,8 +710,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 
 			// Get all lost schoolmates that havent been rescued yet
 			
-			List<string> liNotRescuedLostSchoolmatesGUIDs = null;
-			liNotRescuedLostSchoolmatesGUIDs = _databaseSO.GetGuidDictionary().Keys.ToList()
+			List<string> liNotRescuedLostSchoolmatesGUIDs = _databaseSO.GetGuidDictionary().Keys.ToList()
 			                                             .Except(ProgressionSaveData.s_hashRescuedSchoolmates).ToList();
 
 			RemoveLostSchoolmatesOfLockedFactions();
@@ -1744,7 +1743,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 				m_runtimeCollection.m_liRuntimeData[m_iSceneLoadingCounter - 1].m_dungeonRoom.SetInGenerationState(false);
             }
 
-            ((WorldRoom)m_runtimeCollection.m_liRuntimeData[m_iSceneLoadingCounter].m_dungeonRoom).OnRoomContentChanged
+            m_runtimeCollection.m_liRuntimeData[m_iSceneLoadingCounter].m_dungeonRoom.OnRoomContentChanged
 				+= m_runtimeCollection.m_liRuntimeData[m_iSceneLoadingCounter].m_slot.OnDungeonRoomContentChanged;
 		}
 		
@@ -1798,8 +1797,8 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 			m_entryRoomRuntime = m_runtimeCollection.m_liRuntimeData[m_iSceneLoadingCounter];
 			
 			m_entryRoomRuntime.m_slot.SetVisited(true);
-			((WorldRoom) m_entryRoomRuntime.m_dungeonRoom).SetVisited(true);
-			((WorldRoom) m_entryRoomRuntime.m_dungeonRoom).SetCurrentRoom(true);
+			m_entryRoomRuntime.m_dungeonRoom.SetVisited(true);
+			m_entryRoomRuntime.m_dungeonRoom.SetCurrentRoom(true);
 
 			UnityEventManager<DungeonEvent>.Instance
 				.TriggerEvent(new DungeonRoomChangedEvent(
@@ -1853,7 +1852,7 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 				CallOnSceneDependantBehaviours(true);
 				UnitySceneManager.UnloadScene(GetRoomEnvironmentScene(_exitRoomRuntimeData));
 				
-				((WorldRoom) _exitRoomRuntimeData.m_dungeonRoom).SetCurrentRoom(false);
+				_exitRoomRuntimeData.m_dungeonRoom.SetCurrentRoom(false);
 
 				DungeonRoomRuntimeData runtimeData = m_dictRoomToRuntimeData[_targetRoom];
 
@@ -1863,8 +1862,8 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
 					() => 
 					{ 
 						CallOnSceneDependantBehaviours();
-						((WorldRoom) CurrentRoomRuntimeData.m_dungeonRoom).SetVisited(true);
-						((WorldRoom) CurrentRoomRuntimeData.m_dungeonRoom).SetCurrentRoom(true);
+						CurrentRoomRuntimeData.m_dungeonRoom.SetVisited(true);
+						CurrentRoomRuntimeData.m_dungeonRoom.SetCurrentRoom(true);
 						
 						CurrentRoomRuntimeData.m_slot.SetVisited(true);
 
