@@ -273,9 +273,9 @@ namespace ELLEDEX.DungeonSystem.DungeonGeneration
         public List<Transform> m_liAvailableSpawnpoints;
         public (List<Transform>, List<EntityDataSheet>) m_liAssignedSpawns;
 
-        public SpawnSectionData(DungeonRoomSpawnSection _spawnSections) 
+        public SpawnSectionData(DungeonRoomSpawnSection _spawnSection) 
         {
-            m_spawnSection = _spawnSections;
+            m_spawnSection = _spawnSection;
             m_liAvailableSpawnpoints = new List<Transform>();
             m_liAssignedSpawns.Item1 = new List<Transform>();
             m_liAssignedSpawns.Item2 = new List<EntityDataSheet>();
